@@ -52,6 +52,7 @@ namespace BepInEx
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
         public static string GameRootPath { get; private set; }
+        public static string CachePath { get; private set; }
 
         // The host sets the game folder; BepInEx's folders lie under it.
         public static void SetRoot(string gameRoot)
@@ -60,6 +61,7 @@ namespace BepInEx
             BepInExRootPath = Path.Combine(gameRoot, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            CachePath = Path.Combine(BepInExRootPath, "cache");
             Directory.CreateDirectory(ConfigPath);
             Directory.CreateDirectory(PluginPath);
         }

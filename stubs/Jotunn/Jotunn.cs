@@ -147,6 +147,8 @@ namespace Jotunn.Entities
             ItemDrop = ItemPrefab?.GetComponent<ItemDrop>();
             config = itemConfig;
             if (ItemPrefab == null) return;
+            // The copy drops as itself, not as its base item.
+            ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
             itemConfig.Apply(ItemPrefab);
             if (!string.IsNullOrEmpty(itemConfig.CraftingStation) || itemConfig.Requirements.Length > 0)
                 Recipe = new CustomRecipe(itemConfig.GetRecipe(ItemDrop));

@@ -13,7 +13,13 @@ namespace UnityEngine
         private static int nextId;
         private readonly int id = ++nextId;
         internal bool destroyed;
-        public string name = "";
+        private string objectName = "";
+        // A component carries its object's name, as in Unity.
+        public string name
+        {
+            get { return this is Component c && c.gameObject != null ? c.gameObject.name : objectName; }
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else objectName = value; }
+        }
         public HideFlags hideFlags;
 
         public int GetInstanceID() { return id; }
@@ -41,39 +47,27 @@ namespace UnityEngine
         }
         public static void DontDestroyOnLoad(Object o) { }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Copy(original, parent); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null, null); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Copy(original, parent, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = (T)Copy(original, null);
-            Transform t = copy is GameObject g ? g.transform : ((Component)(Object)copy).transform;
-            t.position = position; t.rotation = rotation;
-            return copy;
+            return (T)Copy(original, null, t => { t.position = position; t.rotation = rotation; });
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T copy = Instantiate(original, position, rotation);
-            (copy is GameObject g ? g.transform : ((Component)(Object)copy).transform).SetParent(parent, true);
-            return copy;
+            return (T)Copy(original, parent, t => { t.position = position; t.rotation = rotation; });
         }
 
-        private static Object Copy(Object original, Transform parent)
+        // The copy is placed before its Awake runs, as in Unity.
+        private static Object Copy(Object original, Transform parent, Action<Transform> place)
         {
-            if (original is GameObject go)
-            {
-                GameObject copy = go.Clone(parent);
-                copy.name = go.name + "(Clone)";
-                copy.AwakeAll();
-                return copy;
-            }
-            if (original is Component c)
-            {
-                GameObject copy = c.gameObject.Clone(parent);
-                copy.name = c.gameObject.name + "(Clone)";
-                copy.AwakeAll();
-                return copy.GetComponent(c.GetType());
-            }
-            return (Object)original.MemberwiseClone();
+            GameObject source = original is GameObject go ? go : original is Component c ? c.gameObject : null;
+            if (source == null) return (Object)original.MemberwiseClone();
+            GameObject copy = source.Clone(parent);
+            copy.name = source.name + "(Clone)";
+            place?.Invoke(copy.transform);
+            copy.AwakeAll();
+            return original is Component comp ? (Object)copy.GetComponent(comp.GetType()) : copy;
         }
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
@@ -126,7 +120,6 @@ namespace UnityEngine
             }
             Component c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             Frames.Added(c);
             return c;
@@ -142,6 +135,7 @@ namespace UnityEngine
         public T GetComponent<T>() { return components.OfType<T>().FirstOrDefault(); }
         public Component GetComponent(Type type) { return components.FirstOrDefault(type.IsInstanceOfType); }
         public T[] GetComponents<T>() { return components.OfType<T>().ToArray(); }
+        public Component[] GetComponents(Type type) { return components.Where(type.IsInstanceOfType).ToArray(); }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -199,7 +193,6 @@ namespace UnityEngine
             {
                 Component cc = (Component)Activator.CreateInstance(c.GetType(), true);
                 cc.gameObject = copy;
-                cc.name = copy.name;
                 copy.components.Add(cc);
                 map[c] = cc;
             }
@@ -281,6 +274,7 @@ namespace UnityEngine
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
+        public Component[] GetComponents(Type type) { return gameObject.GetComponents(type); }
         public bool TryGetComponent<T>(out T component) { return gameObject.TryGetComponent(out component); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }

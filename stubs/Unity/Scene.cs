@@ -244,7 +244,8 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
+        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
+        public int priority = 128;
         public bool loop, playOnAwake, isPlaying, mute;
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup;
         public AudioRolloffMode rolloffMode;

@@ -65,7 +65,7 @@ namespace UnityEngine.UI
         public TextAnchor alignment;
         public bool supportRichText = true;
     }
-    public class Selectable : Behaviour { public bool interactable = true; }
+    public class Selectable : Behaviour { public bool interactable = true; public Image image; }
     public class Button : Selectable
     {
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
@@ -111,6 +111,10 @@ namespace TMPro
         public TextAlignmentOptions alignment;
         public FontStyles fontStyle;
         public UnityEngine.Vector4 margin;
+        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode;
     }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public class TextMeshProUGUI : TMP_Text { }
 }

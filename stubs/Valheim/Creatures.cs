@@ -76,7 +76,7 @@ public partial class Character : MonoBehaviour
     public Action<float, Character> m_onDamaged;
     public Character m_lastHitBy;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
@@ -97,8 +97,8 @@ public partial class Character : MonoBehaviour
     public virtual bool IsTamed() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(s_tamedHash); }
     public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_tamedHash, tamed); }
     public int GetLevel() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_levelHash, 1) : 1; }
-    public void SetLevel(int level) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_levelHash, level); }
-    public float GetMaxHealth() { return m_health * GetLevel(); }
+    public void SetLevel(int level) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_levelHash, level); SetupMaxHealth(); }
+    public float GetMaxHealth() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_maxHealthHash, m_health * GetLevel()) : m_health * GetLevel(); }
     public float GetHealth() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_healthHash, GetMaxHealth()) : m_health; }
     public void SetHealth(float health) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_healthHash, Mathf.Max(0f, health)); if (health <= 0f) OnDeath(); }
     public float GetHealthPercentage() { return GetHealth() / GetMaxHealth(); }
@@ -123,7 +123,7 @@ public partial class Character : MonoBehaviour
         m_onDamaged?.Invoke(damage, attacker);
     }
 
-    protected virtual void OnDeath()
+    public virtual void OnDeath()
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_onDeath?.Invoke();
@@ -139,7 +139,7 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_utilityItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_ammoItem, m_trinketItem;
     public int m_inventoryWidth = 8, m_inventoryHeight = 4;
 
-    protected override void Awake()
+    public override void Awake()
     {
         m_inventory = new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight);
         base.Awake();
@@ -187,7 +187,7 @@ public partial class Player : Humanoid
     private long playerID;
     private string playerName = "Spieler";
 
-    protected override void Awake()
+    public override void Awake()
     {
         m_faction = Faction.Players;
         m_health = 25f;
@@ -210,7 +210,7 @@ public partial class Player : Humanoid
     public void SetPlayerID(long id, string name) { playerID = id; playerName = name; }
     public GameObject GetHoverObject() { return m_hovering; }
     public Skills GetSkills() { return m_skills; }
-    public float GetSkillLevel(Skills.SkillType skill) { return m_skills.GetSkillLevel(skill); }
+    public override float GetSkillLevel(Skills.SkillType skill) { return m_skills.GetSkillLevel(skill); }
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { m_skills.RaiseSkill(skill, value); }
 
     // Messages for this player's screen.

@@ -28,6 +28,8 @@ public static partial class Host
         new ZRoutedRpc(true);
         world.AddComponent<ZoneSystem>();
         world.AddComponent<MessageHud>();
+        world.AddComponent<Hud>();
+        world.AddComponent<InventoryGui>();
         return SpawnPlayer(playerId, playerName, Vector3.zero);
     }
 
@@ -66,6 +68,8 @@ public static partial class Content
         Creature("Boar", Character.Faction.AnimalsVeg, 10f).AddComponent<Tameable>();
         Creature("Wolf", Character.Faction.MountainMonsters, 80f).AddComponent<Tameable>();
         Creature("Lox", Character.Faction.PlainsMonsters, 1000f).AddComponent<Tameable>();
+        Farming();
+        Gear();
         PrefabLists();
     }
 

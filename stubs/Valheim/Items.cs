@@ -51,7 +51,7 @@ public partial class ItemDrop : MonoBehaviour
             public float m_weight = 1f, m_maxDurability = 100f, m_durabilityPerLevel = 50f, m_useDurabilityDrain = 1f;
             public bool m_useDurability, m_canBeReparied = true, m_destroyBroken = true, m_teleportable = true, m_questItem;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
-            public GameObject m_buildPieces;
+            public PieceTable m_buildPieces;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public DamageTypes m_damages = new DamageTypes();
@@ -107,20 +107,20 @@ public partial class Inventory
 {
     private readonly string name;
     private readonly Sprite background;
-    private readonly int width, height;
+    public int m_width, m_height;
     private readonly List<ItemDrop.ItemData> inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { this.name = name; background = bkg; width = w; height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { this.name = name; background = bkg; m_width = w; m_height = h; }
 
     public string GetName() { return name; }
-    public int GetWidth() { return width; }
-    public int GetHeight() { return height; }
+    public int GetWidth() { return m_width; }
+    public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return inventory; }
     public int NrOfItems() { return inventory.Count; }
     public bool ContainsItem(ItemDrop.ItemData item) { return inventory.Contains(item); }
     public ItemDrop.ItemData GetItemAt(int x, int y) { return inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y); }
-    public int GetEmptySlots() { return width * height - inventory.Count; }
+    public int GetEmptySlots() { return m_width * m_height - inventory.Count; }
     public bool HaveEmptySlot() { return GetEmptySlots() > 0; }
     public void Changed() { m_onChanged?.Invoke(); }
 
@@ -135,8 +135,8 @@ public partial class Inventory
 
     private Vector2i? FreeSlot()
     {
-        for (int y = 0; y < height; y++)
-            for (int x = 0; x < width; x++)
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
                 if (GetItemAt(x, y) == null) return new Vector2i(x, y);
         return null;
     }
@@ -175,7 +175,7 @@ public partial class Inventory
 
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
-        if (pos.x < 0 || pos.y < 0 || pos.x >= width || pos.y >= height) return false;
+        if (pos.x < 0 || pos.y < 0 || pos.x >= m_width || pos.y >= m_height) return false;
         ItemDrop.ItemData at = GetItemAt(pos.x, pos.y);
         if (at != null)
         {
@@ -231,6 +231,12 @@ public partial class Inventory
 
     public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item, int amount, int x, int y)
     {
+        // A whole stack onto a free place moves as it is.
+        if (amount == item.m_stack && x >= 0 && y >= 0 && x < m_width && y < m_height && GetItemAt(x, y) == null)
+        {
+            from.RemoveItem(item);
+            return AddItem(item, new Vector2i(x, y));
+        }
         ItemDrop.ItemData moved = item.Clone();
         moved.m_stack = amount;
         if (!AddItem(moved, new Vector2i(x, y))) return false;

@@ -26,12 +26,26 @@ namespace UnityEngine
             }
         }
 
+        private static readonly List<Component> asleep = new List<Component>();
+
+        // Awake runs once the object is active in the scene, so prefabs kept under an inactive
+        // object never wake.
         internal static void Added(Component c)
         {
             if (!(c is MonoBehaviour)) return;
+            if (!c.gameObject.activeInHierarchy) { asleep.Add(c); return; }
             Call(c, "Awake");
-            if (c.gameObject.activeInHierarchy) Call(c, "OnEnable");
+            Call(c, "OnEnable");
             fresh.Add(c);
+        }
+
+        internal static void Activated()
+        {
+            foreach (Component c in asleep.Where(c => !c.destroyed && c.gameObject.activeInHierarchy).ToList())
+            {
+                asleep.Remove(c);
+                Added(c);
+            }
         }
 
         // Runs one frame of the given length.

@@ -105,7 +105,7 @@ namespace UnityEngine
         {
             bool was = active;
             active = value;
-            if (value && !was) foreach (Component c in components.ToList()) Frames.Call(c, "OnEnable");
+            if (value && !was) { foreach (Component c in components.ToList()) Frames.Call(c, "OnEnable"); Frames.Activated(); }
             if (!value && was) foreach (Component c in components.ToList()) Frames.Call(c, "OnDisable");
         }
 

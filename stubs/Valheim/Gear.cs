@@ -16,6 +16,7 @@ public partial class Player
         if (this != m_localPlayer || InventoryGui.IsVisible()) return;
         for (int i = 1; i <= 8; i++)
             if (Input.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
+        if (Input.GetKeyDown(KeyCode.E)) Interact(m_hovering, false, false);
     }
 
     public void UseHotbarItem(int index)

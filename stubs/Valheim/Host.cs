@@ -70,6 +70,8 @@ public static partial class Content
         Creature("Lox", Character.Faction.PlainsMonsters, 1000f).AddComponent<Tameable>();
         Farming();
         Gear();
+        Breeding();
+        Leashing();
         PrefabLists();
     }
 

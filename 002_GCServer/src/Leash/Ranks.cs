@@ -80,7 +80,7 @@ namespace GC.Server.Leash
         }
 
         // Case is ignored, and * stands for any run of characters.
-        private static Regex Wildcard(string pattern)
+        internal static Regex Wildcard(string pattern)
         {
             return new Regex("^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }

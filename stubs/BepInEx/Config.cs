@@ -249,8 +249,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get { return keys != null && keys.Length > 0 ? keys[0] : KeyCode.None; } }
         public IEnumerable<KeyCode> Modifiers { get { return (keys ?? new KeyCode[0]).Skip(1); } }
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey); }
         public string Serialize() { return MainKey == KeyCode.None ? "" : string.Join(" + ", keys.Select(k => k.ToString())); }
         public static KeyboardShortcut Deserialize(string str)
         {

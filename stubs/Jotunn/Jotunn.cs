@@ -53,10 +53,6 @@ namespace Jotunn.Configs
     {
         public static string None { get { return string.Empty; } }
         public static string Workbench { get { return "piece_workbench"; } }
-        public static string Forge { get { return "forge"; } }
-        public static string Stonecutter { get { return "piece_stonecutter"; } }
-        public static string ArtisanTable { get { return "piece_artisanstation"; } }
-        public static string BlackForge { get { return "blackforge"; } }
     }
 
     public class RequirementConfig
@@ -251,13 +247,6 @@ namespace Jotunn.Managers
             if (ObjectDB.instance != null && ZNetScene.instance != null) Register(item);
             return true;
         }
-        public bool AddRecipe(CustomRecipe recipe)
-        {
-            if (recipe == null || Recipes.Contains(recipe)) return false;
-            Recipes.Add(recipe);
-            if (ObjectDB.instance != null && !ObjectDB.instance.m_recipes.Contains(recipe.Recipe)) ObjectDB.instance.m_recipes.Add(recipe.Recipe);
-            return true;
-        }
         public CustomItem GetItem(string name) { return Items.FirstOrDefault(i => i.ItemPrefab.name == name); }
 
         private static void Register(CustomItem item)
@@ -306,8 +295,6 @@ namespace BepInEx.Configuration
     public class ConfigurationManagerAttributes
     {
         public bool? IsAdminOnly;
-        public bool? Browsable;
         public int? Order;
-        public string Category;
     }
 }

@@ -127,11 +127,8 @@ namespace UnityEngine
         }
 
         internal static void Stop(Coroutine co) { if (co != null) { co.Done = true; routines.Remove(co); } }
-        internal static void StopAll(MonoBehaviour owner) { foreach (Coroutine co in routines.Where(r => r.Owner == owner).ToList()) Stop(co); }
         internal static void After(float delay, Action action) { timers.Add((Time.time + delay, action)); }
         internal static void Repeat(MonoBehaviour owner, string method, float delay, float rate) { repeats.Add((owner, method, Time.time + delay, rate)); }
-        internal static void CancelRepeats(MonoBehaviour owner) { repeats.RemoveAll(r => r.owner == (object)owner); }
-        internal static bool Repeats(MonoBehaviour owner, string method) { return repeats.Any(r => r.owner == (object)owner && r.method == method); }
     }
 
     public static class Time
@@ -139,11 +136,6 @@ namespace UnityEngine
         public static double timeAsDouble;
         public static float time { get { return (float)timeAsDouble; } }
         public static float deltaTime = 0.02f;
-        public static float fixedDeltaTime = 0.02f;
-        public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float unscaledTime { get { return time; } }
-        public static float realtimeSinceStartup { get { return time; } }
-        public static float timeScale = 1f;
         public static int frameCount;
     }
 
@@ -151,8 +143,6 @@ namespace UnityEngine
     {
         public static bool isBatchMode;
         public static string version = "stand-in";
-        public static bool isFocused = true;
-        public static string persistentDataPath = System.IO.Path.GetTempPath();
     }
 
     public static class Debug
@@ -161,6 +151,5 @@ namespace UnityEngine
         public static void LogWarning(object message) { Console.WriteLine(message); }
         public static void LogError(object message) { Console.Error.WriteLine(message); }
         public static void LogException(Exception ex) { Console.Error.WriteLine(ex); }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
     }
 }

@@ -20,8 +20,6 @@ namespace UnityEngine
         private static readonly Dictionary<KeyCode, int> released = new Dictionary<KeyCode, int>();
         private static float scroll;
         private static int scrollFrame = -1;
-        public static Vector3 mousePosition;
-        public static string inputString = "";
 
         // Host side: a key goes down or up before the next frame.
         public static void Press(KeyCode key) { held[key] = Time.frameCount + 1; }
@@ -30,25 +28,9 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return held.ContainsKey(key); }
         public static bool GetKeyDown(KeyCode key) { return held.TryGetValue(key, out int f) && f == Time.frameCount; }
-        public static bool GetKeyUp(KeyCode key) { return released.TryGetValue(key, out int f) && f == Time.frameCount; }
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
-        public static bool anyKeyDown { get { foreach (int f in held.Values) if (f == Time.frameCount) return true; return false; } }
         public static Vector2 mouseScrollDelta { get { return new Vector2(0, scrollFrame == Time.frameCount ? scroll : 0f); } }
-        public static float GetAxis(string axis) { return axis == "Mouse ScrollWheel" ? mouseScrollDelta.y * 0.1f : 0f; }
     }
 
-    public static class Cursor
-    {
-        public static bool visible;
-        public static CursorLockMode lockState;
-    }
     public enum CursorLockMode { None, Locked, Confined }
 
-    public static class Screen
-    {
-        public static int width = 1920;
-        public static int height = 1080;
-    }
 }

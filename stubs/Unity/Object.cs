@@ -20,7 +20,6 @@ namespace UnityEngine
             get { return this is Component c && c.gameObject != null ? c.gameObject.name : objectName; }
             set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else objectName = value; }
         }
-        public HideFlags hideFlags;
 
         public int GetInstanceID() { return id; }
         public override string ToString() { return name; }
@@ -292,12 +291,8 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { return Frames.Start(this, routine); }
-        public void StopCoroutine(Coroutine routine) { Frames.Stop(routine); }
-        public void StopAllCoroutines() { Frames.StopAll(this); }
         public void Invoke(string method, float delay) { Frames.After(delay, () => Frames.Call(this, method)); }
         public void InvokeRepeating(string method, float delay, float rate) { Frames.Repeat(this, method, delay, rate); }
-        public void CancelInvoke() { Frames.CancelRepeats(this); }
-        public bool IsInvoking(string method) { return Frames.Repeats(this, method); }
     }
 
     public class ScriptableObject : Object
@@ -322,6 +317,4 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
     public class BoxCollider : Collider { public Vector3 size = Vector3.one; public Vector3 center; }
     public class SphereCollider : Collider { public float radius = 0.5f; public Vector3 center; }
     public class CapsuleCollider : Collider { public float radius = 0.5f; public float height = 2f; public Vector3 center; }
-    public class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
 
     public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
     public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
@@ -25,12 +24,9 @@ namespace UnityEngine
         public Vector3 velocity, angularVelocity;
         public float mass = 1f, drag, angularDrag;
         public bool isKinematic, useGravity = true;
-        public RigidbodyConstraints constraints;
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) { velocity += mode == ForceMode.VelocityChange ? f : f / mass; }
-        public void MovePosition(Vector3 p) { transform.position = p; }
-        public void MoveRotation(Quaternion r) { transform.rotation = r; }
     }
 
     public struct LayerMask
@@ -47,7 +43,6 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) { return origin + direction * d; }
     }
 
     public struct RaycastHit
@@ -56,7 +51,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform { get { return collider?.transform; } }
-        public Rigidbody rigidbody { get { return collider?.attachedRigidbody; } }
     }
 
     // Distance queries over the colliders that exist; there is no geometry beyond their positions.
@@ -65,13 +59,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1)
         {
             return Colliders(layerMask).Where(c => Vector3.Distance(c.transform.position, position) <= radius + Size(c)).ToArray();
-        }
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1)
-        {
-            Collider[] found = OverlapSphere(position, radius, layerMask);
-            int n = Math.Min(found.Length, results.Length);
-            Array.Copy(found, results, n);
-            return n;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -1)
         {
@@ -93,15 +80,6 @@ namespace UnityEngine
         {
             return Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask);
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1)
-        {
-            return Raycast(origin, direction, out RaycastHit hit, maxDistance, layerMask) ? new[] { hit } : new RaycastHit[0];
-        }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -1)
-        {
-            return Raycast(origin, direction, out hit, maxDistance, layerMask);
-        }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         private static float Size(Collider c)
         {
@@ -121,26 +99,19 @@ namespace UnityEngine
     public class Shader : Object
     {
         public static Shader Find(string name) { return new Shader { name = name }; }
-        public static int PropertyToID(string name) { return name.GetHashCode(); }
     }
     public class Material : Object
     {
         public Shader shader;
         public Color color = Color.white;
         public Texture mainTexture;
-        public int renderQueue;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; values = new Dictionary<string, object>(source.values); }
         public void SetColor(string property, Color c) { if (property == "_Color") color = c; values[property] = c; }
-        public Color GetColor(string property) { return property == "_Color" ? color : values.TryGetValue(property, out object v) ? (Color)v : Color.white; }
         public void SetFloat(string property, float v) { values[property] = v; }
         public float GetFloat(string property) { return values.TryGetValue(property, out object v) ? (float)v : 0f; }
-        public void SetInt(string property, int v) { values[property] = v; }
         public bool HasProperty(string property) { return true; }
-        public void SetTexture(string property, Texture t) { if (property == "_MainTex") mainTexture = t; values[property] = t; }
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
     public class Texture : Object { public int width, height; public FilterMode filterMode; public TextureWrapMode wrapMode; }
     public enum FilterMode { Point, Bilinear, Trilinear }
@@ -152,9 +123,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-        public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
         public void Apply() { }
     }
     public class Sprite : Object
@@ -171,10 +139,6 @@ namespace UnityEngine
         public Vector2[] uv = new Vector2[0];
         public Color[] colors = new Color[0];
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; uv = new Vector2[0]; colors = new Color[0]; }
-        public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
-        public void SetTriangles(List<int> t, int submesh) { triangles = t.ToArray(); }
-        public void RecalculateNormals() { }
-        public void RecalculateBounds() { }
     }
     public class MeshFilter : Component { public Mesh mesh = new Mesh(); public Mesh sharedMesh; }
 
@@ -183,15 +147,11 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public Material material;
-        public Material sharedMaterial { get { return material; } set { material = value; } }
         public Material[] materials { get { return material == null ? new Material[0] : new[] { material }; } set { material = value.Length > 0 ? value[0] : null; } }
         public Material[] sharedMaterials { get { return materials; } set { materials = value; } }
-        public ShadowCastingMode shadowCastingMode;
-        public bool receiveShadows;
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
     public class LineRenderer : Renderer
     {
         public int positionCount;
@@ -208,26 +168,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main;
-        public float fieldOfView = 60f;
-        public Vector3 WorldToScreenPoint(Vector3 p) { return p; }
-        public Ray ScreenPointToRay(Vector3 p) { return new Ray(transform.position, transform.forward); }
-    }
-    public class ParticleSystem : Component
-    {
-        public bool isPlaying;
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
-        public void Emit(int count) { }
-    }
-    public class Animator : Behaviour
-    {
-        public float speed = 1f;
-        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public void SetBool(string n, bool v) { values[n] = v; }
-        public bool GetBool(string n) { return values.TryGetValue(n, out object v) && (bool)v; }
-        public void SetFloat(string n, float v) { values[n] = v; }
-        public void SetTrigger(string n) { values[n] = true; }
-        public void SetInteger(string n, int v) { values[n] = v; }
     }
     public class AudioClip : Object
     {
@@ -238,8 +178,6 @@ namespace UnityEngine
         {
             return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency, data = new float[lengthSamples * channels] };
         }
-        public bool SetData(float[] values, int offset) { Array.Copy(values, 0, data, offset, Math.Min(values.Length, data.Length - offset)); return true; }
-        public bool GetData(float[] values, int offset) { Array.Copy(data, offset, values, 0, Math.Min(values.Length, data.Length - offset)); return true; }
     }
     public class AudioSource : Behaviour
     {
@@ -273,12 +211,5 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name; }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() { return new Scene { name = "main" }; }
-        public static event System.Action<Scene, LoadSceneMode> sceneLoaded;
-        public static void Loaded(string name) { sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Single); }
-    }
     public enum LoadSceneMode { Single, Additive }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         internal IEnumerable<Transform> Children { get { return children; } }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
         public Transform root { get { return parentT == null ? this : parentT.root; } }
 
@@ -29,8 +27,6 @@ namespace UnityEngine
             p?.children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
-        public void SetAsFirstSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Insert(0, this); } }
-        public void SetAsLastSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Add(this); } }
         public int GetSiblingIndex() { return parentT == null ? 0 : parentT.children.IndexOf(this); }
 
         public Vector3 position
@@ -51,7 +47,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale { get { return parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale); } }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
@@ -59,11 +54,6 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform target) { LookAt(target.position); }
-        public void Rotate(Vector3 euler) { localRotation = localRotation * Quaternion.Euler(euler); }
-        public void Translate(Vector3 d) { position += d; }
-        public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
-        public Vector3 InverseTransformPoint(Vector3 p) { Vector3 l = Quaternion.Inverse(rotation) * (p - position); Vector3 s = lossyScale; return new Vector3(l.x / s.x, l.y / s.y, l.z / s.z); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 
         public Transform Find(string path)
         {

@@ -8,13 +8,11 @@ namespace UnityEngine
     {
         public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), anchoredPosition, sizeDelta, offsetMin, offsetMax;
         public Rect rect { get { return new Rect(0, 0, sizeDelta.x, sizeDelta.y); } }
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size) { if (axis == Axis.Horizontal) sizeDelta.x = size; else sizeDelta.y = size; }
         public enum Axis { Horizontal, Vertical }
     }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public class Canvas : Behaviour { public RenderMode renderMode; public int sortingOrder; public bool overrideSorting; }
     public class CanvasGroup : Behaviour { public float alpha = 1f; public bool interactable = true, blocksRaycasts = true; }
-    public static class GUIUtility { public static string systemCopyBuffer = ""; }
 }
 
 namespace UnityEngine.Events
@@ -42,7 +40,6 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public Color color = Color.white;
-        public bool raycastTarget = true;
         public Material material;
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
@@ -51,11 +48,8 @@ namespace UnityEngine.UI
     {
         public Sprite sprite;
         public Type type;
-        public float fillAmount = 1f;
-        public bool preserveAspect;
         public enum Type { Simple, Sliced, Tiled, Filled }
     }
-    public class RawImage : MaskableGraphic { public Texture texture; }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public class Text : MaskableGraphic
     {
@@ -63,7 +57,6 @@ namespace UnityEngine.UI
         public int fontSize = 14;
         public Font font;
         public TextAnchor alignment;
-        public bool supportRichText = true;
     }
     public class Selectable : Behaviour { public bool interactable = true; public Image image; }
     public class Button : Selectable
@@ -73,23 +66,11 @@ namespace UnityEngine.UI
     }
     public class Toggle : Selectable
     {
-        public bool isOn;
-        public UnityEngine.Events.UnityEvent<bool> onValueChanged = new UnityEngine.Events.UnityEvent<bool>();
-    }
-    public class Slider : Selectable
-    {
-        public float value, minValue, maxValue = 1f;
-        public UnityEngine.Events.UnityEvent<float> onValueChanged = new UnityEngine.Events.UnityEvent<float>();
     }
     public class ScrollRect : Behaviour { public RectTransform content; public float verticalNormalizedPosition = 1f; }
     public class LayoutElement : Behaviour { public float minWidth, minHeight, preferredWidth, preferredHeight, flexibleWidth, flexibleHeight; }
     public class HorizontalOrVerticalLayoutGroup : Behaviour { public float spacing; public bool childControlWidth, childControlHeight, childForceExpandWidth, childForceExpandHeight; public RectOffset padding = new RectOffset(); }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class ContentSizeFitter : Behaviour { public FitMode verticalFit, horizontalFit; public enum FitMode { Unconstrained, MinSize, PreferredSize } }
-    public class CanvasScaler : Behaviour { public Vector2 referenceResolution; }
-    public class GraphicRaycaster : Behaviour { }
-    public class Outline : Behaviour { public Color effectColor; public Vector2 effectDistance; }
 }
 
 namespace UnityEngine
@@ -109,8 +90,6 @@ namespace TMPro
         public bool enableAutoSizing, richText = true, enableWordWrapping;
         public float fontSizeMin, fontSizeMax;
         public TextAlignmentOptions alignment;
-        public FontStyles fontStyle;
-        public UnityEngine.Vector4 margin;
         public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode;
     }

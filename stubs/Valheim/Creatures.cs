@@ -101,7 +101,6 @@ public partial class Character : MonoBehaviour
     public float GetMaxHealth() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_maxHealthHash, m_health * GetLevel()) : m_health * GetLevel(); }
     public float GetHealth() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_healthHash, GetMaxHealth()) : m_health; }
     public void SetHealth(float health) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_healthHash, Mathf.Max(0f, health)); if (health <= 0f) OnDeath(); }
-    public float GetHealthPercentage() { return GetHealth() / GetMaxHealth(); }
     public bool IsDead() { return GetHealth() <= 0f; }
     public BaseAI GetBaseAI() { return m_baseAI; }
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
@@ -146,7 +145,6 @@ public partial class Humanoid : Character
     }
     public Inventory GetInventory() { return m_inventory; }
     public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
-    public ItemDrop.ItemData GetLeftItem() { return m_leftItem; }
     public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem ?? m_leftItem; }
     public bool IsItemEquiped(ItemDrop.ItemData item) { return item != null && (item == m_rightItem || item == m_leftItem || item == m_utilityItem); }
 
@@ -204,11 +202,9 @@ public partial class Player : Humanoid
 
     public override bool IsPlayer() { return true; }
     public static List<Player> GetAllPlayers() { return s_players.Where(p => p).ToList(); }
-    public static Player GetPlayer(long id) { return s_players.FirstOrDefault(p => p && p.playerID == id); }
     public long GetPlayerID() { return playerID; }
     public string GetPlayerName() { return playerName; }
     public void SetPlayerID(long id, string name) { playerID = id; playerName = name; }
-    public GameObject GetHoverObject() { return m_hovering; }
     public Skills GetSkills() { return m_skills; }
     public override float GetSkillLevel(Skills.SkillType skill) { return m_skills.GetSkillLevel(skill); }
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { m_skills.RaiseSkill(skill, value); }
@@ -266,7 +262,6 @@ public partial class Skills : MonoBehaviour
     }
     public float GetSkillLevel(SkillType type) { return data.TryGetValue(type, out Skill s) ? s.m_level : 0f; }
     public void RaiseSkill(SkillType type, float factor = 1f) { if (type != SkillType.None) GetSkill(type).Raise(factor); }
-    public void CheatRaiseSkill(string name, float value) { }
 }
 
 public partial class BaseAI : MonoBehaviour

@@ -25,7 +25,6 @@ public partial class Player
         if (item != null) UseItem(null, item, false);
     }
 
-    public void QueueEquipAction(ItemDrop.ItemData item) { if (item != null && !m_equipQueue.Contains(item)) m_equipQueue.Add(item); }
     public bool IsEquipActionQueued(ItemDrop.ItemData item) { return item != null && m_equipQueue.Contains(item); }
     public void RemoveEquipAction(ItemDrop.ItemData item) { m_equipQueue.Remove(item); }
 
@@ -107,7 +106,6 @@ public partial class Inventory
 
 public partial class CraftingStation
 {
-    public float m_useDistance = 2f;
     // One level, and one more for each extension of this station close by.
     public int GetLevel()
     {

@@ -28,7 +28,6 @@ public partial class UIGroupHandler : MonoBehaviour
     public int m_groupPriority;
     private bool active = true;
     public void SetActive(bool value) { active = value; }
-    public bool IsActive() { return active; }
 }
 
 public partial class EffectList
@@ -185,7 +184,6 @@ public partial class InventoryGrid : MonoBehaviour
             : Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? Modifier.Move : Modifier.Select;
         m_onSelected?.Invoke(this, m_inventory?.GetItemAt(pos.x, pos.y), pos, mod);
     }
-    public void OnRightClick(Vector2i pos) { m_onRightClick?.Invoke(this, m_inventory?.GetItemAt(pos.x, pos.y), pos); }
 
     // Puts what is dragged onto a place: stacks onto the same item, swaps a whole stack with another one.
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)

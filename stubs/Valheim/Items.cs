@@ -56,7 +56,6 @@ public partial class ItemDrop : MonoBehaviour
             public Attack m_secondaryAttack = new Attack();
             public DamageTypes m_damages = new DamageTypes();
             public Skills.SkillType m_skillType;
-            public StatusEffect m_equipStatusEffect;
             public SharedData Clone() { return (SharedData)MemberwiseClone(); }
         }
 
@@ -81,15 +80,6 @@ public partial class ItemDrop : MonoBehaviour
         public float GetMaxDurability() { return GetMaxDurability(m_quality); }
         public float GetMaxDurability(int quality) { return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel; }
         public float GetDurabilityPercentage() { float max = GetMaxDurability(); return max == 0f ? 1f : Mathf.Clamp01(m_durability / max); }
-        public float GetWeight() { return m_shared.m_weight * m_stack; }
-        public bool IsEquipable()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.Tool || t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Bow
-                || t == ItemType.Shield || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs || t == ItemType.Shoulder || t == ItemType.Ammo
-                || t == ItemType.Torch || t == ItemType.Utility || t == ItemType.Trinket;
-        }
-        public bool IsWeapon() { ItemType t = m_shared.m_itemType; return t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.Bow || t == ItemType.Torch || t == ItemType.TwoHandedWeaponLeft; }
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1) { return item.m_shared.m_description; }
     }
 }
@@ -97,8 +87,6 @@ public partial class ItemDrop : MonoBehaviour
 [Serializable]
 public partial class Attack
 {
-    public string m_attackAnimation = "";
-    public float m_attackStamina;
     public AttackType m_attackType;
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
 }
@@ -300,7 +288,6 @@ public partial class Piece : MonoBehaviour
     private static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "", m_description = "";
     public Sprite m_icon;
-    public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
     public bool m_groundOnly, m_cultivatedGroundOnly, m_canBeRemoved = true;
     public CraftingStation m_craftingStation;
@@ -316,15 +303,12 @@ public partial class Piece : MonoBehaviour
     public static List<Piece> GetAllPiecesInRadius(Vector3 p, float radius) { return s_allPieces.Where(x => x && Vector3.Distance(x.transform.position, p) <= radius).ToList(); }
     public long GetCreator() { return creator; }
     public void SetCreator(long id) { creator = id; m_nview?.GetZDO()?.Set("creator", id); }
-    public bool IsCreator() { return Player.m_localPlayer != null && creator == Player.m_localPlayer.GetPlayerID(); }
-    public bool IsPlacedByPlayer() { return creator != 0L; }
 }
 
 public partial class Plant : MonoBehaviour
 {
     public string m_name = "";
     public float m_growTime = 10f, m_growTimeMax = 20f, m_growRadius = 0.5f, m_growRadiusVines, m_minScale = 1f, m_maxScale = 1f;
-    public GameObject[] m_grownPrefabs = new GameObject[0];
     public bool m_needCultivatedGround = true, m_destroyIfCantGrow;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public ZNetView m_nview;

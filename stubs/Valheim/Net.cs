@@ -55,7 +55,6 @@ public partial class ZPackage
     public int ReadInt() { return reader.ReadInt32(); }
     public uint ReadUInt() { return reader.ReadUInt32(); }
     public long ReadLong() { return reader.ReadInt64(); }
-    public ulong ReadULong() { return reader.ReadUInt64(); }
     public float ReadSingle() { return reader.ReadSingle(); }
     public double ReadDouble() { return reader.ReadDouble(); }
     public bool ReadBool() { return reader.ReadBoolean(); }
@@ -71,7 +70,6 @@ public partial class ZPackage
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
     public string GetBase64() { return Convert.ToBase64String(GetArray()); }
     public void SetPos(int pos) { stream.Position = pos; }
-    public int GetPos() { return (int)stream.Position; }
     public int Size() { writer.Flush(); return (int)stream.Length; }
     public void Clear() { stream.SetLength(0); }
 
@@ -170,13 +168,10 @@ public partial class ZDO
     public void SetPosition(Vector3 p) { position = p; }
     public Quaternion GetRotation() { return rotation; }
     public void SetRotation(Quaternion r) { rotation = r; }
-    public Vector2i GetSector() { return new Vector2i(Mathf.FloorToInt(position.x / 64f), Mathf.FloorToInt(position.z / 64f)); }
     public long GetOwner() { return owner; }
     public void SetOwner(long uid) { owner = uid; }
     public bool HasOwner() { return owner != 0L; }
     public bool IsOwner() { return owner == ZDOMan.GetSessionID(); }
-    public void SetDistant(bool d) { Distant = d; }
-    public void SetPersistent(bool p) { Persistent = p; }
 
     private void Put(int hash, object value) { values[hash] = value; DataRevision++; }
     private T Get<T>(int hash, T fallback) { return values.TryGetValue(hash, out object v) && v is T t ? t : fallback; }
@@ -221,17 +216,7 @@ public partial class ZDO
     public bool GetInt(int hash, out int v) { bool ok = values.TryGetValue(hash, out object o) && o is int; v = ok ? (int)o : 0; return ok; }
     public bool GetFloat(int hash, out float v) { bool ok = values.TryGetValue(hash, out object o) && o is float; v = ok ? (float)o : 0f; return ok; }
     public bool GetString(int hash, out string v) { bool ok = values.TryGetValue(hash, out object o) && o is string; v = ok ? (string)o : ""; return ok; }
-    public bool RemoveInt(int hash) { return values.Remove(hash); }
-    public bool RemoveFloat(int hash) { return values.Remove(hash); }
-    public bool RemoveLong(int hash) { return values.Remove(hash); }
-    public bool RemoveVec3(int hash) { return values.Remove(hash); }
 
-    internal void CopyFrom(ZDO other)
-    {
-        foreach (KeyValuePair<int, object> kv in other.values) values[kv.Key] = kv.Value;
-        position = other.position; rotation = other.rotation; prefab = other.prefab;
-        Persistent = other.Persistent; Distant = other.Distant; Type = other.Type;
-    }
     internal IEnumerable<int> Keys { get { return values.Keys; } }
 }
 
@@ -261,24 +246,12 @@ public partial class ZDOMan
         if (zdo == null || !objects.Remove(zdo.m_uid)) return;
         m_onZDODestroyed?.Invoke(zdo);
     }
-    public List<ZDO> GetAll() { return objects.Values.ToList(); }
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
         int hash = prefab.GetStableHashCode();
         zdos.AddRange(objects.Values.Where(z => z.GetPrefab() == hash));
         return true;
     }
-    public void FindSectorObjects(Vector2i sector, int area, int distantArea, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
-    {
-        foreach (ZDO z in objects.Values)
-        {
-            Vector2i s = z.GetSector();
-            if (Math.Abs(s.x - sector.x) <= area && Math.Abs(s.y - sector.y) <= area) sectorObjects.Add(z);
-            else if (distantSectorObjects != null && z.Distant) distantSectorObjects.Add(z);
-        }
-    }
-    public void ForceSendZDO(ZDOID id) { }
-    public int NrOfObjects() { return objects.Count; }
 }
 
 public partial class ZRpc
@@ -305,11 +278,8 @@ public partial class ZNetPeer
     public ZRpc m_rpc;
     public string m_playerName = "";
     public ZDOID m_characterID;
-    public Vector3 m_refPos;
     public bool m_server;
     public ZNetPeer(ZRpc rpc, long uid) { m_rpc = rpc; m_uid = uid; }
-    public bool IsReady() { return true; }
-    public long GetUid() { return m_uid; }
 }
 
 public partial class ZRoutedRpc
@@ -348,9 +318,7 @@ public partial class ZNet : MonoBehaviour
     public static ZNet instance;
     public static long m_sessionUid = 1L;
     public bool m_isServer = true;
-    public bool m_isDedicated;
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    public string m_worldName = "Welt";
     public static ConnectionStatus m_connectionStatus = ConnectionStatus.Connected;
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
 
@@ -358,16 +326,10 @@ public partial class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() { return m_isServer; }
-    public bool IsDedicated() { return m_isDedicated; }
     public static long GetUID() { return ZDOMan.GetSessionID(); }
     public List<ZNetPeer> GetPeers() { return m_peers.ToList(); }
     public ZNetPeer GetPeer(long uid) { return m_peers.FirstOrDefault(p => p.m_uid == uid); }
     public ZNetPeer GetServerPeer() { return m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server); }
-    public ZRpc GetServerRPC() { return GetServerPeer()?.m_rpc; }
-    public int GetNrOfPlayers() { return m_peers.Count + (m_isDedicated ? 0 : 1); }
-    public string GetWorldName() { return m_worldName; }
-    public static ConnectionStatus GetConnectionStatus() { return m_connectionStatus; }
-    public bool IsConnected(long uid) { return uid == GetUID() || GetPeer(uid) != null; }
     public double GetTimeSeconds() { return Time.timeAsDouble; }
 
     // A connection came in (on the server) or was made (on a client).
@@ -381,5 +343,4 @@ public partial class ZNet : MonoBehaviour
     {
         m_connectionStatus = (ConnectionStatus)error;
     }
-    public void Disconnect(ZNetPeer peer) { m_peers.Remove(peer); }
 }

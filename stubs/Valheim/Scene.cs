@@ -36,7 +36,6 @@ public partial class ZNetView : MonoBehaviour
     public string GetPrefabName() { return ZNetScene.PrefabName(gameObject); }
     public void ResetZDO() { m_zdo = null; }
     public void Destroy() { ZNetScene.instance.Destroy(gameObject); }
-    public void SetLocalScale(Vector3 s) { transform.localScale = s; }
 
     public void Register(string name, Action<long> f) { handlers[name.GetStableHashCode()] = (s, p) => f(s); }
     public void Register<T>(string name, Action<long, T> f) { handlers[name.GetStableHashCode()] = (s, p) => f(s, (T)p.Read(typeof(T))); }
@@ -60,7 +59,6 @@ public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> instances = new Dictionary<ZDO, ZNetView>();
     // The prefabs live under this inactive object, so they never run as part of the world.
@@ -86,13 +84,11 @@ public partial class ZNetScene : MonoBehaviour
     }
     public GameObject GetPrefab(string name) { return GetPrefab(name.GetStableHashCode()); }
     public GameObject GetPrefab(int hash) { return m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null; }
-    public int GetPrefabHash(GameObject go) { return PrefabName(go).GetStableHashCode(); }
 
     internal void AddInstance(ZDO zdo, ZNetView view) { instances[zdo] = view; }
     public ZNetView FindInstance(ZDO zdo) { return zdo != null && instances.TryGetValue(zdo, out ZNetView v) && v ? v : null; }
     public ZNetView FindInstance(ZDOID id) { return FindInstance(ZDOMan.instance?.GetZDO(id)); }
     public GameObject FindInstance(ZDOID id, bool unused) { return FindInstance(id)?.gameObject; }
-    public bool HaveInstance(ZDO zdo) { return FindInstance(zdo) != null; }
     public List<ZNetView> Instances() { return instances.Values.Where(v => v).ToList(); }
 
     // Brings a world object into the scene from its prefab.
@@ -118,7 +114,6 @@ public partial class ZNetScene : MonoBehaviour
         }
         UnityEngine.Object.Destroy(go);
     }
-    public bool IsAreaReady(Vector3 point) { return true; }
 }
 
 public partial class ObjectDB : MonoBehaviour
@@ -126,13 +121,11 @@ public partial class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
     private void Awake() { instance = this; }
     public GameObject GetItemPrefab(string name) { return m_items.FirstOrDefault(i => i.name == name); }
     public GameObject GetItemPrefab(int hash) { return m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash); }
     public Recipe GetRecipe(ItemDrop.ItemData item) { return m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name); }
-    public StatusEffect GetStatusEffect(int hash) { return m_StatusEffects.FirstOrDefault(s => s.NameHash() == hash); }
 }
 
 public partial class Recipe : ScriptableObject
@@ -154,7 +147,6 @@ public partial class CraftingStation : MonoBehaviour
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public float m_ttl;
     public int NameHash() { return name.GetStableHashCode(); }
 }
 
@@ -171,10 +163,8 @@ public partial class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string key) { globalKeys.Add(key); }
     public void SetGlobalKey(GlobalKeys key) { globalKeys.Add(key.ToString()); }
     public void RemoveGlobalKey(string key) { globalKeys.Remove(key); }
-    public List<string> GetGlobalKeys() { return globalKeys.ToList(); }
     public float GetGroundHeight(Vector3 p) { return 0f; }
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
-    public bool IsZoneLoaded(Vector3 p) { return true; }
 }
 
 public partial class MessageHud : MonoBehaviour

@@ -211,7 +211,6 @@ public partial class Container : MonoBehaviour
     public bool CheckAccess(long playerID) { return PrivateArea.CheckAccess(transform.position, 0f, false, false, playerID); }
     private bool inUse;
     public bool IsInUse() { return inUse; }
-    public void SetInUse(bool value) { inUse = value; }
 }
 
 public partial class PrivateArea : MonoBehaviour

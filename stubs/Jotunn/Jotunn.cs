@@ -53,6 +53,7 @@ namespace Jotunn.Configs
     {
         public static string None { get { return string.Empty; } }
         public static string Workbench { get { return "piece_workbench"; } }
+        public static string Forge { get { return "forge"; } }
     }
 
     public class RequirementConfig

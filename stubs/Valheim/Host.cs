@@ -72,6 +72,8 @@ public static partial class Content
         Gear();
         Breeding();
         Leashing();
+        Orders();
+        Riding();
         PrefabLists();
     }
 

@@ -89,7 +89,7 @@ namespace GC.Server.Leash
                 animal.transform.position = anchor.transform.position + offset.normalized * Plugin.DragFrom(max);
             }
 
-            if (distance > max)
+            if (distance > max && !Orders.Hurried(animal))
             {
                 Wear(link);
             }

@@ -46,8 +46,9 @@ public partial class MonsterAI
             && m_consumeItems.Any(f => f.m_itemData.m_shared.m_name == i.m_itemData.m_shared.m_name)) : null;
         if (food != null)
         {
-            if (--food.m_itemData.m_stack <= 0) ZNetScene.instance.Destroy(food.gameObject);
+            // The game's Destroy waits for the frame's end, so the item is still there when eaten.
             tame.OnConsumedItem(food);
+            if (--food.m_itemData.m_stack <= 0) ZNetScene.instance.Destroy(food.gameObject);
         }
         else if (m_targetCreature == null && m_follow != null) Follow(m_follow, dt);
         return true;

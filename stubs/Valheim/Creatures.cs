@@ -266,7 +266,7 @@ public partial class Skills : MonoBehaviour
 
 public partial class BaseAI : MonoBehaviour
 {
-    protected Character m_character;
+    public Character m_character;
     protected ZNetView m_nview;
     public float m_viewRange = 50f;
     protected virtual void Awake() { m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); }
@@ -288,8 +288,8 @@ public partial class Tameable : MonoBehaviour
     public float m_tamingTime = 1800f;
     public float m_fedDuration = 30f;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    protected Character m_character;
-    protected ZNetView m_nview;
+    public Character m_character;
+    public ZNetView m_nview;
     private void Awake() { m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); }
     public void Tame() { if (m_character != null && !m_character.IsTamed()) m_character.SetTamed(true); }
 }

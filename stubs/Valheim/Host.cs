@@ -27,6 +27,7 @@ public static partial class Host
         world.AddComponent<ZNet>();
         new ZRoutedRpc(true);
         world.AddComponent<ZoneSystem>();
+        Content.World(world);
         world.AddComponent<MessageHud>();
         world.AddComponent<Hud>();
         world.AddComponent<InventoryGui>();
@@ -62,7 +63,7 @@ public static partial class Content
         Station("piece_workbench", "$piece_workbench");
         Station("forge", "$piece_forge");
         foreach (string m in new[] { "DeerHide", "TrollHide", "WolfPelt", "LoxPelt", "ScaleHide", "AskHide", "MooseHide", "LeatherScraps",
-            "Iron", "BlackMetal", "FlametalNew", "Gold", "Wood", "FineWood", "Thunderstone", "Resin", "Stone", "LoxMeat", "YmirFlesh" })
+            "Iron", "BlackMetal", "FlametalNew", "Gold", "Wood", "FineWood", "Thunderstone", "Resin", "Stone", "LoxMeat", "YmirRemains" })
             Item(m, ItemDrop.ItemData.ItemType.Material, 50);
         Creature("Greydwarf", Character.Faction.ForestMonsters, 40f);
         Creature("Boar", Character.Faction.AnimalsVeg, 10f).AddComponent<Tameable>();
@@ -74,6 +75,8 @@ public static partial class Content
         Leashing();
         Orders();
         Riding();
+        Courier();
+        Animals();
         PrefabLists();
     }
 

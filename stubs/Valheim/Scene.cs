@@ -13,10 +13,12 @@ public partial class ZNetView : MonoBehaviour
     private readonly Dictionary<int, Action<long, ZPackage>> handlers = new Dictionary<int, Action<long, ZPackage>>();
     // Set while a prefab is being instantiated for a given ZDO.
     internal static ZDO m_useInitZDO;
+    // Set while a prefab is instantiated as a local object that gets no world object.
+    public static bool m_forceDisableInit;
 
     private void Awake()
     {
-        if (ZDOMan.instance == null || ZNetScene.instance == null || ZNetScene.instance.IsPrefab(gameObject)) return;
+        if (m_forceDisableInit || ZDOMan.instance == null || ZNetScene.instance == null || ZNetScene.instance.IsPrefab(gameObject)) return;
         m_zdo = m_useInitZDO;
         m_useInitZDO = null;
         if (m_zdo == null)

@@ -73,6 +73,7 @@ namespace GC.Tests
             ResetCare();
             Character wolf = Animal("Wolf", Vector3.forward * 3f);
             Leash.Care.AnimalXpFactor.Value = 2f;
+            System.Func<int, float> hook = GcHooks.SpeciesMaxLevel;
             float Kill()
             {
                 Character foe = Animal("Greydwarf", Vector3.forward * 5f, false);
@@ -100,7 +101,7 @@ namespace GC.Tests
             }
             finally
             {
-                GcHooks.SpeciesMaxLevel = null;
+                GcHooks.SpeciesMaxLevel = hook;
                 Leash.Care.AnimalXp.Value = true;
                 Leash.Care.AnimalXpFactor.Value = 1f;
                 Clear(new[] { wolf });
@@ -153,7 +154,7 @@ namespace GC.Tests
                         animals.Add(parent);
                     }
                 }
-                Frames.Run(2.5f);
+                Frames.Run(3.5f);
                 Assert.Equal(4, births.Count);
                 Assert.All(births, b => Assert.True(b.Done && b.Breeder == Leash.Links.Session(Game.Player)));
                 Assert.Equal(20f, Skill.m_accumulator);

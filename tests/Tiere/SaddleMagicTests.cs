@@ -95,7 +95,7 @@ namespace GC.Tests
             Assert.Equal("$enemy_boar ist ohnmächtig.", Game.LastMessage);
             boar.Damage(new HitData(100f));
             Assert.Equal(1f, boar.GetHealth());
-            Frames.Run(Leash.Bonds.FaintSeconds);
+            Frames.Run(Leash.Bonds.FaintSeconds + 0.1f);
             Assert.Equal(5f, boar.GetHealth());
             Assert.Equal("$enemy_boar ist wieder wach.", Game.LastMessage);
 

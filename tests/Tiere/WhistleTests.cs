@@ -14,7 +14,10 @@ namespace GC.Tests
     {
         private readonly List<GameObject> made = new List<GameObject>();
 
-        public WhistleOrderTests() { P.transform.position = Vector3.zero; }
+        // The courier's hooks as the plug-in set them.
+        private readonly (Func<bool>, Func<Player, ItemDrop.ItemData, bool>, Func<string>) hooks;
+
+        public WhistleOrderTests() { P.transform.position = Vector3.zero; hooks = (GcHooks.CourierOn, GcHooks.CourierWhistle, GcHooks.CourierTooltip); }
 
         private static Player P => Game.Player;
 
@@ -47,7 +50,7 @@ namespace GC.Tests
         {
             foreach (var link in Leash.Links.Active.ToList()) Leash.Links.Release(link, "");
             foreach (var go in made) if (go != null) ZNetScene.instance.Destroy(go);
-            GcHooks.CourierOn = null; GcHooks.CourierWhistle = null; GcHooks.CourierTooltip = null;
+            (GcHooks.CourierOn, GcHooks.CourierWhistle, GcHooks.CourierTooltip) = hooks;
             LP.CommandCooldown.Value = 60f;
             LP.WhistlesEnabled.Value = Leash.Care.Enabled.Value = true;
             P.UnequipAllItems(); P.GetInventory().RemoveAll(); Leash.LeashBar.Of(P).RemoveAll();

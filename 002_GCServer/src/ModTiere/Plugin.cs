@@ -1,5 +1,6 @@
 using System;
 using BepInEx; using BepInEx.Configuration; using GC.Server.Leash;
+using GC.Server.Courier;
 using GC.Shared;
 using HarmonyLib;
 using Jotunn.Utils;
@@ -33,6 +34,11 @@ public class Plugin : BaseUnityPlugin
         Care.Init(Config);
         Saddles.Init(Config);
         Leash.Plugin.Init(Config, harmony);
+        Transport.Init(Config);
+        GcHooks.CourierOn = () => Transport.On;
+        GcHooks.CourierWhistle = Transport.OnWhistle;
+        GcHooks.CourierTooltip = Transport.TooltipStatus;
+        if (!Gc.IsHeadless) Sounds.Load();
 
         Module.TakeOverOldSettings();
         // The module counts as on when either leashing or care is enabled.
@@ -69,6 +75,7 @@ public class Plugin : BaseUnityPlugin
 
     void Update()
     {
+        Transport.Tick();
         // Headless servers never run the leash check.
         if (Gc.IsHeadless) return;
         Module.Guard("Tierleinen", Leash.Plugin.Update);

@@ -30,6 +30,7 @@ namespace GC.Server.ModTierarten
 
             Species.Init(Config);
             BearSaddles.Init(Config);
+            Care.Spawned += Species.Mutate;
             Module.TakeOverOldSettings();
             Module.IsOn = () => Leash.Plugin.On || Care.Enabled.Value;   ///im Leash oder als Haustier dabei
 

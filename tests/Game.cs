@@ -3,9 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
 
@@ -36,13 +34,7 @@ namespace GC.Tests
             Paths.SetRoot(root);
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "sollavex.gc_server.cfg"), OldConfig);
             BepInEx.Logging.Logger.Listeners.Add(new Listener());
-            Assembly[] mods = new[] { "GC_Kern", "GC_Tiere", "GC_Felder", "GC_Tierarten" }
-                .Where(name => File.Exists(Path.Combine(AppContext.BaseDirectory, name + ".dll")))
-                .Select(Assembly.Load).ToArray();
-            Chainloader.Load(new[] { typeof(Jotunn.Main).Assembly }.Concat(mods).ToArray());
-            Host.LoadGame();
-            Jotunn.Main.GameLoaded();
-            player = Host.StartWorld();
+            player = Program.Start();
             Frames.Step();
         }
 

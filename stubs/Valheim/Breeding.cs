@@ -150,3 +150,18 @@ public static partial class Content
         if (food != null) go.GetComponent<MonsterAI>().m_consumeItems.Add(food);
     }
 }
+
+// An egg lying in the world hatches after its grow time into a tamed young of the egg's quality.
+public partial class EggGrow
+{
+    private float laid;
+    private void Start() { laid = Time.time; InvokeRepeating("GrowUpdate", 1f, 1f); }
+    private void GrowUpdate()
+    {
+        if (Time.time - laid < m_growTime) return;
+        Character young = Instantiate(m_grownPrefab, transform.position, transform.rotation).GetComponent<Character>();
+        young.SetTamed(true);
+        young.SetLevel(GetComponent<ItemDrop>().m_itemData.m_quality);
+        ZNetScene.instance.Destroy(gameObject);
+    }
+}

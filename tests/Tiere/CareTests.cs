@@ -162,11 +162,19 @@ namespace GC.Tests
                 animals.AddRange(births.Select(b => b.Born).Where(b => b != null));
                 Assert.Equal(2, animals.Count(c => c.m_nview.GetPrefabName() == "Boar_piggy" && c.IsTamed() && Zdo(c).GetFloat(Leash.Care.LevelHash) == 4f));
                 Assert.Equal(2, births.Count(b => b.Egg != null));
+                // A chick hatched from an egg has the level the egg kept.
+                ItemDrop egg = births.First(b => b.Egg != null).Egg;
+                egg.GetComponent<EggGrow>().m_growTime = 0f;
+                Vector3 nest = egg.transform.position;
+                Frames.Run(1.5f);
+                Character chick = Character.GetAllCharacters().First(c => c.m_nview.GetPrefabName() == "Chicken" && Vector3.Distance(c.transform.position, nest) < 1f);
+                animals.Add(chick);
+                Assert.True(chick.IsTamed() && Zdo(chick).GetFloat(Leash.Care.LevelHash) == 4f);
             }
             finally
             {
                 Leash.Care.Spawned -= births.Add;
-                foreach (Leash.Care.Spawning b in births.Where(b => b.Egg != null)) ZNetScene.instance.Destroy(b.Egg.gameObject);
+                foreach (Leash.Care.Spawning b in births.Where(b => b.Egg)) ZNetScene.instance.Destroy(b.Egg.gameObject);
                 Clear(animals);
             }
         }

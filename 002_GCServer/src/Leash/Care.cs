@@ -74,6 +74,8 @@ namespace GC.Server.Leash
         internal static readonly int FedHash = "gc_care_fed".GetStableHashCode();
         internal static readonly int PetHash = "gc_care_pet".GetStableHashCode();
 
+        internal const string EggLevelKey = "gc_care_level";
+
         /// <summary>Every finished birth is handed on here (e.g. birth stars).</summary>
         internal static event Action<Spawning> Spawned;
 
@@ -191,12 +193,21 @@ namespace GC.Server.Leash
             ZDO zdo = mother.m_nview.GetZDO();
             Player breeder = CaretakerOf(mother, zdo, Radius.Value);
             birth.Breeder = breeder != null ? Links.Session(breeder) : 0L;
-            if (Enabled.Value && birth.Born != null)
+            if (Enabled.Value)
             {
-                // Without the husbandry mod's mate level both parents count as the mother.
+                // Without the husbandry mod's mate level both parents count as the mother. An egg
+                // keeps the level in its item data until it hatches.
                 float own = zdo.GetFloat(LevelHash, 0f);
-                ZDO young = birth.Born.m_nview.GetZDO();
-                young.Set(LevelHash, Mathf.Min(Mathf.Max(1f, Mathf.Round((own + (GcHooks.GetMateLevel(parent) ?? own)) / 2f)), MaxLevel(young.GetPrefab())));
+                ZDO young = birth.Born?.m_nview.GetZDO();
+                float level = Mathf.Min(Mathf.Max(1f, Mathf.Round((own + (GcHooks.GetMateLevel(parent) ?? own)) / 2f)), MaxLevel((young ?? zdo).GetPrefab()));
+                if (young != null)
+                {
+                    young.Set(LevelHash, level);
+                }
+                else
+                {
+                    birth.Egg.m_itemData.m_customData[EggLevelKey] = level.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                }
             }
 
             Grant(breeder, BreedXp.Value);
@@ -246,6 +257,9 @@ namespace GC.Server.Leash
         /// <summary>The young whose Growup runs; what wakes inside is its grown form.</summary>
         internal static Character Growing;
 
+        /// <summary>The egg whose EggGrow runs; what wakes inside hatched from it.</summary>
+        internal static ItemDrop Hatching;
+
         private static readonly int[] CareKeys = { Care.LevelHash, AnimalExperience.XpHash, Care.FedHash, Care.PetHash };
 
         private static readonly int[] LinkKeys =
@@ -288,6 +302,12 @@ namespace GC.Server.Leash
             if (Care.Pending != null && Care.Pending.Born == null)
             {
                 Care.Pending.Born = character;
+            }
+
+            if (Hatching != null && Hatching.m_itemData.m_customData.TryGetValue(Care.EggLevelKey, out string level))
+            {
+                character.m_nview.GetZDO().Set(Care.LevelHash, float.Parse(level, System.Globalization.CultureInfo.InvariantCulture));
+                Hatching = null;
             }
 
             if (Growing != null && Growing != character)

@@ -74,6 +74,21 @@ namespace GC.Server.Leash
         }
     }
 
+    /// <summary>Schlüpfen: was in GrowUpdate des Eis erwacht, ist das Küken.</summary>
+    [HarmonyPatch(typeof(EggGrow), "GrowUpdate")]
+    internal static class CareHatchPatch
+    {
+        private static void Prefix(EggGrow __instance)
+        {
+            Young.Hatching = __instance.GetComponent<ItemDrop>();
+        }
+
+        private static void Postfix()
+        {
+            Young.Hatching = null;
+        }
+    }
+
     /// <summary>Geburten: was in Procreate erwacht, ist das Junge oder das Ei.</summary>
     [HarmonyPatch]
     internal static class CareSpawnPatches

@@ -182,7 +182,7 @@ namespace Jotunn.Managers
         {
             get
             {
-                if (container == null) { container = new GameObject("Prefabs"); container.SetActive(false); ZNetScene.PrefabRoot = container; }
+                if (container == null) { container = new GameObject("Prefabs"); container.SetActive(false); }
                 return container.transform;
             }
         }

@@ -58,7 +58,6 @@ public static partial class Content
     {
         root = new GameObject("_Prefabs");
         root.SetActive(false);
-        ZNetScene.PrefabRoot = root;
         Prefab("Player", typeof(ZNetView), typeof(Player), typeof(CapsuleCollider));
         Station("piece_workbench", "$piece_workbench");
         Station("forge", "$piece_forge");
@@ -77,7 +76,6 @@ public static partial class Content
         Riding();
         Courier();
         Animals();
-        PrefabLists();
     }
 
     internal static GameObject Prefab(string name, params Type[] components)
@@ -119,6 +117,4 @@ public static partial class Content
         go.GetComponent<Piece>().m_name = title;
         return go;
     }
-
-    static partial void PrefabLists();
 }

@@ -18,7 +18,7 @@ public partial class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        if (m_forceDisableInit || ZDOMan.instance == null || ZNetScene.instance == null || ZNetScene.instance.IsPrefab(gameObject)) return;
+        if (m_forceDisableInit || ZDOMan.instance == null || ZNetScene.instance == null) return;
         m_zdo = m_useInitZDO;
         m_useInitZDO = null;
         if (m_zdo == null)
@@ -63,13 +63,10 @@ public partial class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> instances = new Dictionary<ZDO, ZNetView>();
-    // The prefabs live under this inactive object, so they never run as part of the world.
-    internal static GameObject PrefabRoot;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    internal bool IsPrefab(GameObject go) { return PrefabRoot != null && go.transform.IsChildOf(PrefabRoot.transform); }
     internal static string PrefabName(GameObject go)
     {
         string n = go.name;

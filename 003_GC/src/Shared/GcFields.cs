@@ -16,8 +16,6 @@ namespace GC.Shared
             values = published;
         }
 
-        public static bool Published { get { return values.Count > 0; } }
-
         // The current value, or the fallback while it is not published or has another type.
         public static T Get<T>(string key, T fallback)
         {

@@ -25,8 +25,6 @@ namespace GC.Shared
         private GameObject panel;
         private GameObject button;
 
-        public bool IsOpen { get { return panel != null; } }
-
         private sealed class Row
         {
             public GameObject Go;

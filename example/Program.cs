@@ -15,7 +15,7 @@ public static class Program
         Paths.SetRoot(Path.Combine(AppContext.BaseDirectory, "game"));
         Player player = Start();
         Frames.Run(10f);
-        Console.WriteLine(string.Format("{0} Bilder gelaufen, {1} spielt.", Time.frameCount, player.GetPlayerName()));
+        System.Console.WriteLine(string.Format("{0} Bilder gelaufen, {1} spielt.", Time.frameCount, player.GetPlayerName()));
     }
 
     // Loads the mods found beside this program, hands them the game and starts the world; the tests

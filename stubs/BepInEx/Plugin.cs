@@ -167,7 +167,7 @@ namespace BepInEx.Logging
 
     public class ConsoleLogListener : ILogListener
     {
-        public void LogEvent(object sender, LogEventArgs e) { Console.WriteLine(e.ToString()); }
+        public void LogEvent(object sender, LogEventArgs e) { System.Console.WriteLine(e.ToString()); }
     }
 
     public static class Logger

@@ -147,9 +147,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine(message); }
-        public static void LogError(object message) { Console.Error.WriteLine(message); }
-        public static void LogException(Exception ex) { Console.Error.WriteLine(ex); }
+        public static void Log(object message) { System.Console.WriteLine(message); }
+        public static void LogWarning(object message) { System.Console.WriteLine(message); }
+        public static void LogError(object message) { System.Console.Error.WriteLine(message); }
+        public static void LogException(Exception ex) { System.Console.Error.WriteLine(ex); }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's HUD and inventory screen: the hotbar whose element prefab mods copy, the inventory
 // grids with their elements, clicks, drag and drop and quick moves, the crafting panel, durability bars,
-// tooltips and UI groups. Plain data on the Unity UI stand-in, no drawing.
+// tooltips and UI groups; the chat and the console, only whether they take the keys. Plain data on the Unity
+// UI stand-in, no drawing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -89,6 +90,22 @@ public partial class Hud : MonoBehaviour
         bar.gameObject.AddComponent<HotkeyBar>();
     }
     private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+public partial class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    public bool m_focused;
+    private void Awake() { instance = this; }
+    public bool HasFocus() { return m_focused; }
+}
+
+public partial class Console : MonoBehaviour
+{
+    public static Console instance;
+    public bool m_visible;
+    private void Awake() { instance = this; }
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
 }
 
 public partial class HotkeyBar : MonoBehaviour

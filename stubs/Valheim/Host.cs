@@ -15,6 +15,7 @@ public static partial class Host
         Main = new GameObject("_GameMain");
         Main.AddComponent<ZNetScene>();
         Main.AddComponent<ObjectDB>();
+        Main.AddComponent<Console>();
         Content.Create();
     }
 
@@ -30,6 +31,7 @@ public static partial class Host
         Content.World(world);
         world.AddComponent<MessageHud>();
         world.AddComponent<Hud>();
+        world.AddComponent<Chat>();
         world.AddComponent<InventoryGui>();
         return SpawnPlayer(playerId, playerName, Vector3.zero);
     }

@@ -99,6 +99,7 @@ namespace GC.Tests
                 // Without a text of its own an entry shows its setting's key and description.
                 Transform key = menu.transform.Find("menukey");
                 Assert.Equal("Menü-Taste", key.Find("name").GetComponent<TMP_Text>().text);
+                Assert.Equal(KernPlugin.MenuKey.Description.Description, key.Find("desc").GetComponent<TMP_Text>().text);
                 Transform order = menu.transform.Find("gc_kern");
                 Assert.True(order.GetSiblingIndex() > 0);
                 BossScaling.PercentPerBoss.Value = before;
@@ -110,6 +111,13 @@ namespace GC.Tests
                 Input.Release(KeyCode.F7);
             }
             Frames.Step();
+            Assert.Null(GameObject.Find("GC_Menu"));
+            // While the chat has focus the key is typed, not taken.
+            Chat.instance.m_focused = true;
+            Input.Press(KeyCode.F7);
+            Frames.Step();
+            Input.Release(KeyCode.F7);
+            Chat.instance.m_focused = false;
             Assert.Null(GameObject.Find("GC_Menu"));
         }
 

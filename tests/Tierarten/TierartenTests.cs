@@ -72,8 +72,8 @@ namespace GC.Tests
             Frames.Run(10f);
             Assert.True(berry != null && !deer.IsTamed() && Count("$item_honey") == 1);
 
+            // The bear loaded while its switch was off takes its foods now.
             S.Deer.Tameable.Value = S.Bear.Tameable.Value = true;
-            bear = Spawn("Bjorn", -3f);
             bear.GetComponent<Tameable>().m_tamingTime = 3f;
             Frames.Run(12f);
             Assert.True(berry == null && deer.IsTamed() && bear.IsTamed());

@@ -124,6 +124,12 @@ namespace GC.Tests
                 Frames.Run(1f);
                 Assert.NotEqual(start, boar.transform.position);
 
+                // Once caught up it waits again.
+                Frames.Run(10f);
+                boar.transform.position = start;
+                Frames.Run(1.5f);
+                Assert.Equal(start, boar.transform.position);
+
                 // From level 50 it follows at once.
                 Zdo(boar).Set(Leash.Care.LevelHash, 50f);
                 boar.transform.position = start;

@@ -63,6 +63,15 @@ namespace GC.Tests
                 Assert.True(first.Find("icon").gameObject.activeSelf);
                 Assert.True(first.Find("equiped").gameObject.activeSelf);
                 Assert.Equal("ab 50", hud.Find("GC_LeashSlot3").Find("amount").GetComponent<TMP_Text>().text);
+                // Leashing with it writes its id into the saved bar; E again lets go.
+                string saved = player.m_customData["gc_leashbar"];
+                Character boar = Host.Spawn("Boar", Vector3.right * 2f).GetComponent<Character>();
+                boar.SetTamed(true);
+                player.m_hovering = boar.gameObject;
+                Keys(KeyCode.E);
+                Assert.NotEqual(saved, player.m_customData["gc_leashbar"]);
+                Keys(KeyCode.E);
+                ZNetScene.instance.Destroy(boar.gameObject);
                 Keys(KeyCode.LeftAlt, KeyCode.Alpha2);
                 Assert.Equal("Platz 2 der Leinenleiste ist leer.", Game.LastMessage);
                 Keys(KeyCode.LeftAlt, KeyCode.Alpha3);

@@ -129,7 +129,7 @@ namespace GC.Tests
         public void LeashLoadTakesOwnRulesBeforeTheBuiltInOnes()
         {
             Assert.NotNull(Game.Player);
-            Assert.Contains("Leinenlast der zähmbaren Tiere: Boar 1, Wolf 2, Lox 4, Hen 0.5, Chicken 0.5, Boar_piggy 1, Wolf_cub 1, Lox_Calf 2", Game.Log.ToString());
+            Assert.Contains("Leinenlast der zähmbaren Tiere: Boar 1, Wolf 2, Lox 4, Hen 0.5, Chicken 0.5, Boar_piggy 0.5, Wolf_cub 1, Lox_Calf 2", Game.Log.ToString());
             Leash.Plugin.AnimalRules.Value = "MyBear=2.5, MyMod_*=3, Wolf=20, Lox=0.1, kaputt";
             try
             {

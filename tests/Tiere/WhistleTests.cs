@@ -70,6 +70,7 @@ namespace GC.Tests
             var ai = (MonsterAI)link.Tame.GetBaseAI();
             Assert.Null(ai.GetFollowTarget());
 
+            Assert.True(P.StartAttack(null, true));
             var foe = P.m_hoveringCreature = Make<Character>("Greydwarf", -6f);
             var hook = GcHooks.SpeciesEnemyForOrder;
             GcHooks.SpeciesEnemyForOrder = (a, b) => false;
@@ -149,6 +150,8 @@ namespace GC.Tests
             Click(KeyCode.Mouse0);
             Assert.True(Leash.Whistles.LockLeft(whistle) > 4f);
             Assert.EndsWith("\nKarren", ItemDrop.ItemData.GetTooltip(whistle, 1, false, 0f));
+            GcHooks.CourierTooltip = () => "";
+            Assert.False(ItemDrop.ItemData.GetTooltip(whistle, 1, false, 0f).EndsWith("\n"));
 
             // The courier's Enabled calls ApplyRecipes.
             Recipe Of(string prefab) { return ObjectDB.instance.m_recipes.Single(r => r.m_item.name == prefab); }

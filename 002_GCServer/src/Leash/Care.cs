@@ -134,9 +134,9 @@ namespace GC.Server.Leash
                 return true;
             }
 
-            // Within 3 m the game's follow stands still anyway.
+            // Within 3 m (3.1 m, give or take rounding) the game's follow stands still anyway.
             float delay = FollowDelayAt(animal.m_nview.GetZDO().GetFloat(LevelHash, 0f));
-            if (delay <= 0f || Vector3.Distance(target.transform.position, ai.transform.position) < 3f)
+            if (delay <= 0f || Vector3.Distance(target.transform.position, ai.transform.position) <= 3.1f)
             {
                 Waiting.Remove(ai);
                 return true;

@@ -140,6 +140,7 @@ namespace GC.Server.Leash
                 link.Stretched -= Plugin.CheckInterval.Value;
                 var factor = link.Knot != null ? Plugin.KnotDamageFactor(link.Tier, item, item.m_quality) : Plugin.WearFactor(link.Tier, item, item.m_quality);
                 item.m_durability = Mathf.Max(0f, item.m_durability - Ranks.Of(link.Tame.m_nview.GetPrefabName()) * factor);
+                if (link.Holder != null) LeashBar.InventoryWith(link.Holder, item)?.Changed();
             }
 
             if (link.Knot != null)
@@ -187,6 +188,7 @@ namespace GC.Server.Leash
             if (!item.m_customData.TryGetValue(Plugin.KeyItemId, out var id))
             {
                 item.m_customData[Plugin.KeyItemId] = id = Guid.NewGuid().ToString("N");
+                LeashBar.InventoryWith(player, item)?.Changed();
             }
 
             animal.m_nview.ClaimOwnership();
@@ -213,6 +215,7 @@ namespace GC.Server.Leash
         {
             Active.Remove(link);
             link.Item?.m_customData.Remove(Plugin.KeyItemId);
+            if (link.Holder != null && link.Item != null) LeashBar.InventoryWith(link.Holder, link.Item)?.Changed();
             if (link.Zdo.IsValid())
             {
                 link.Zdo.Set(Plugin.HolderHash, 0L);
@@ -345,6 +348,7 @@ namespace GC.Server.Leash
 
             var length = Mathf.Clamp(Plugin.SetLength(tier, item, item.m_quality) + Mathf.Sign(scroll) * Plugin.LengthStep, Plugin.ShortestLength, Plugin.MinLength(tier, item.m_quality));
             item.m_customData[Plugin.KeyLength] = length.ToString(CultureInfo.InvariantCulture);
+            LeashBar.InventoryWith(player, item)?.Changed();
             var link = Links.ForItem(item);
             if (link != null)
             {

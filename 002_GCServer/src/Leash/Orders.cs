@@ -25,15 +25,15 @@ namespace GC.Server.Leash
             {
                 var animal = link.Tame;
                 var ai = animal.GetBaseAI() as MonsterAI;
-                var left = PauseLeft(link.Zdo);
-                var refusal = Care.Enabled.Value && link.Zdo.GetFloat(Care.LevelHash, 0f) < Plugin.CommandMinLevel.Value ? GcLoc.Get("gcl_cmd_level", animal.GetHoverName(), Plugin.CommandMinLevel.Value)
-                    : left > 0f ? GcLoc.Get("gcl_cmd_pause", animal.GetHoverName(), Mathf.CeilToInt(left))
-                    : attack && !(GcHooks.SpeciesEnemyForOrder?.Invoke(animal, foe) ?? BaseAI.IsEnemy(animal, foe)) ? GcLoc.Get("gcl_cmd_no_foe", animal.GetHoverName(), foe.GetHoverName()) : null;
                 if (ai == null || (attack ? foe == null || foe.IsDead() : spot == null))
                 {
                     continue;
                 }
 
+                var left = PauseLeft(link.Zdo);
+                var refusal = Care.Enabled.Value && link.Zdo.GetFloat(Care.LevelHash, 0f) < Plugin.CommandMinLevel.Value ? GcLoc.Get("gcl_cmd_level", animal.GetHoverName(), Plugin.CommandMinLevel.Value)
+                    : left > 0f ? GcLoc.Get("gcl_cmd_pause", animal.GetHoverName(), Mathf.CeilToInt(left))
+                    : attack && !(GcHooks.SpeciesEnemyForOrder?.Invoke(animal, foe) ?? BaseAI.IsEnemy(animal, foe)) ? GcLoc.Get("gcl_cmd_no_foe", animal.GetHoverName(), foe.GetHoverName()) : null;
                 if (refusal != null)
                 {
                     player.Message(MessageHud.MessageType.Center, refusal);
@@ -182,9 +182,9 @@ namespace GC.Server.Leash
     {
         private static void Postfix(ItemDrop.ItemData item, ref string __result)
         {
-            if (Whistles.IsWhistle(item, out var rank) && rank == Whistles.Valkyrie && GcHooks.IsCourierOn() && GcHooks.CourierTooltip != null)
+            if (Whistles.IsWhistle(item, out var rank) && rank == Whistles.Valkyrie && GcHooks.IsCourierOn() && GcHooks.CourierTooltip?.Invoke() is string text && text.Length > 0)
             {
-                __result += "\n" + GcHooks.CourierTooltip();
+                __result += "\n" + text;
             }
         }
     }

@@ -13,7 +13,7 @@ namespace GC.Server.Leash
         // The game's tameable animals and their young; they come after AnimalRules, first match wins.
         private static readonly (string Pattern, float Load)[] BuiltIn =
         {
-            ("Hen", 0.5f), ("Chicken", 0.5f), ("Boar_piglet", 0.5f), ("Boar", 1f), ("Wolf_cub", 1f), ("Wolf", 2f),
+            ("Hen", 0.5f), ("Chicken", 0.5f), ("Boar_piggy", 0.5f), ("Boar", 1f), ("Wolf_cub", 1f), ("Wolf", 2f),
             ("Asksvin_hatchling", 1f), ("Asksvin", 3f), ("Lox_Calf", 2f), ("Lox", 4f)
         };
 

@@ -73,6 +73,8 @@ namespace GC.Shared
         public void CheckHotkey()
         {
             if (withButton && button == null) CreateButton();
+            // The key is left alone while the chat or the console takes the keys.
+            if ((Chat.instance != null && Chat.instance.HasFocus()) || Console.IsVisible()) return;
             if (KernPlugin.MenuKey != null && KernPlugin.MenuKey.Value.IsDown()) Toggle();
         }
 
@@ -158,9 +160,10 @@ namespace GC.Shared
             string indent = (int)item["level"] > 0 ? "  " : "";
             string name = ((Func<string>)item["name"])();
             string desc = ((Func<string>)item["desc"])();
-            // Without a text of its own the entry shows its setting's key and description.
-            row.Name.text = indent + (name == "t_" + key + "_name" ? entry.Definition.Key : name);
-            row.Desc.text = desc == "t_" + key + "_desc" ? entry.Description.Description : desc;
+            // Without a text of its own the entry shows its setting's key and description: the
+            // text functions give back the key they looked up, whatever their prefix.
+            row.Name.text = indent + (name.EndsWith("t_" + key + "_name") ? entry.Definition.Key : name);
+            row.Desc.text = desc.EndsWith("t_" + key + "_desc") ? entry.Description.Description : desc;
             row.Value.text = ValueText(item, entry);
             Func<string> note = Get<Func<string>>(item, "note");
             string state = Blocked(item) ? ui("blocked") + " " + item["oldMod"]
@@ -176,7 +179,7 @@ namespace GC.Shared
             if (entry.SettingType.IsEnum)
             {
                 string text = ((Func<string, string>)item["enumText"])(value.ToString());
-                return text == "enum_" + value ? value.ToString() : text;
+                return text.EndsWith("enum_" + value) ? value.ToString() : text;
             }
             if (value is KeyboardShortcut k) return k.ToString();
             if (value is float f) return f.ToString("0.##", CultureInfo.InvariantCulture) + item["unit"];

@@ -22,8 +22,8 @@ internal static class SpeciesPatches
         return false;
     }
 
-    /// <summary>An optional species eats its added foods only while its switch is on.</summary>
-    [HarmonyPostfix, HarmonyPatch(typeof(MonsterAI), "Awake")]
+    /// <summary>An optional species eats its added foods only while its switch is on, loaded animals too.</summary>
+    [HarmonyPrefix, HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
     private static void Foods(MonsterAI __instance)
     {
         var kind = Species.Of(__instance.m_character);

@@ -9,11 +9,11 @@ public partial class AnimalAI : BaseAI
 {
     protected override bool UpdateAI(float dt) { return true; }
 
-    // Walks towards the point; true once within the given distance.
+    // Walks towards the point; true once within the given distance, give or take rounding.
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         float left = Vector3.Distance(point, transform.position);
-        if (left <= dist) return true;
+        if (left <= dist + 0.01f) return true;
         transform.position = Vector3.MoveTowards(transform.position, point, Mathf.Min((run ? m_character.m_runSpeed : m_character.m_walkSpeed) * dt, left - dist));
         return false;
     }

@@ -93,7 +93,7 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() { return false; }
     public Faction GetFaction() { return m_faction; }
     public bool IsBoss() { return m_boss; }
-    public string GetHoverName() { return Localization.instance.Localize(m_name); }
+    public virtual string GetHoverName() { return Localization.instance.Localize(m_name); }
     public virtual bool IsTamed() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(s_tamedHash); }
     public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_tamedHash, tamed); }
     public int GetLevel() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_levelHash, 1) : 1; }
@@ -204,6 +204,7 @@ public partial class Player : Humanoid
     public static List<Player> GetAllPlayers() { return s_players.Where(p => p).ToList(); }
     public long GetPlayerID() { return playerID; }
     public string GetPlayerName() { return playerName; }
+    public override string GetHoverName() { return GetPlayerName(); }
     public void SetPlayerID(long id, string name) { playerID = id; playerName = name; }
     public Skills GetSkills() { return m_skills; }
     public override float GetSkillLevel(Skills.SkillType skill) { return m_skills.GetSkillLevel(skill); }
@@ -290,7 +291,11 @@ public partial class Tameable : MonoBehaviour
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public Character m_character;
     public ZNetView m_nview;
-    private void Awake() { m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); }
+    private void Awake()
+    {
+        m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>();
+        if (m_character != null) m_character.m_onDeath += OnDeath;
+    }
     public void Tame() { if (m_character != null && !m_character.IsTamed()) m_character.SetTamed(true); }
 }
 

@@ -62,14 +62,15 @@ public partial class Player
             if (world.GetGlobalKey(GlobalKeys.DeathDeleteItems) || deleteUnequipped)
                 foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToList())
                     if (!item.m_shared.m_questItem && !((keep || deleteUnequipped) && item.m_equipped)) { UnequipItem(item, false); m_inventory.RemoveItem(item); }
-            if (!keep) UnequipAllItems();
             CreateTombStone();
         }
         base.OnDeath();
     }
 
+    // Making the grave unequips all, unless the world keeps the equipment.
     public void CreateTombStone()
     {
+        if (!ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathKeepEquip)) UnequipAllItems();
         if (m_inventory.NrOfItems() == 0 || m_tombstone == null) return;
         GameObject grave = Object.Instantiate(m_tombstone, GetCenterPoint(), transform.rotation);
         grave.GetComponent<Container>().GetInventory().MoveInventoryToGrave(m_inventory);
@@ -104,7 +105,7 @@ public partial class Inventory
     public float SlotsUsedPercentage() { return (float)inventory.Count / (m_width * m_height) * 100f; }
 }
 
-public partial class CraftingStation
+public partial class CraftingStation : Interactable
 {
     // One level, and one more for each extension of this station close by.
     public int GetLevel()

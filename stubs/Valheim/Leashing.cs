@@ -1,5 +1,5 @@
 // Stand-in for what leashing reaches in Valheim: E on what the player looks at, a monster AI that fights
-// back, doors, portals that teleport the player, and the content for them.
+// back, doors, portals that teleport the player and take E, and the content for them.
 using System.Linq;
 using UnityEngine;
 
@@ -55,8 +55,11 @@ public partial class Door : MonoBehaviour, Interactable
     }
 }
 
-public partial class TeleportWorld
+public partial class TeleportWorld : Interactable
 {
+    // E opens the input for the portal's tag, which has no screen here.
+    public bool Interact(Humanoid user, bool hold, bool alt) { return !hold; }
+
     // The player walked into the portal: off to the one with the same tag.
     public void Teleport(Player player)
     {

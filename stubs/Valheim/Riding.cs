@@ -1,5 +1,5 @@
 // Stand-in for Valheim's riding saddles: a tamed animal's saddle item, put on by using it on the animal,
-// kept as a flag on its world object, and dropped again as an item; and the Lox's saddle.
+// kept as a flag on its world object, and dropped again as an item or on its death; and the Lox's saddle.
 using UnityEngine;
 
 public static partial class ZDOVars
@@ -29,6 +29,9 @@ public partial class Tameable
         SpawnSaddle((userPoint - transform.position).normalized);
         return true;
     }
+
+    // A saddled animal that dies leaves its saddle.
+    private void OnDeath() { if (HaveSaddle()) SpawnSaddle(Vector3.zero); }
 
     private void SpawnSaddle(Vector3 flyDirection)
     {

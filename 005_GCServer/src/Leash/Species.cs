@@ -113,6 +113,8 @@ internal static class Species
                     "Ole: " + kind.Prefabs[0] + " lässt sich zähmen (Futter: " + string.Join(", ", kind.Foods)
                     + ") und anleinen." + (kind == Bear ? " Dazu: Bärenjunge, Verwandlung in einen Unbjørn mit verrottetem Fleisch, Sättel für Bär und Unbjørn." : ""),
                     null);
+            // Loaded animals take the foods of the switch's new state as well.
+            if (kind.Optional) kind.Tameable.SettingChanged += (_, _) => Character.GetAllCharacters().ForEach(c => { if (c.GetBaseAI() is MonsterAI ai) SpeciesPatches.Foods(ai); });
             foreach (var prefab in kind.Prefabs) ByHash[StringExtensionMethods.GetStableHashCode(prefab)] = kind;
         }
         PrefabManager.OnVanillaPrefabsAvailable += SetupPrefabs;

@@ -22,9 +22,9 @@ internal static class SpeciesPatches
         return false;
     }
 
-    /// <summary>An optional species eats its added foods only while its switch is on, loaded animals too.</summary>
-    [HarmonyPrefix, HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
-    private static void Foods(MonsterAI __instance)
+    /// <summary>An optional species eats its added foods only while its switch is on.</summary>
+    [HarmonyPostfix, HarmonyPatch(typeof(MonsterAI), "Awake")]
+    internal static void Foods(MonsterAI __instance)
     {
         var kind = Species.Of(__instance.m_character);
         if (kind.Optional && kind.AllFood.Count > 0) __instance.m_consumeItems = Species.Enabled(kind) ? kind.AllFood : kind.VanillaFood;

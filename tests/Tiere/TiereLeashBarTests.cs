@@ -90,9 +90,19 @@ namespace GC.Tests
                 Assert.True(backpack.ContainsItem(leash));
                 Assert.False(leash.m_equipped);
                 Assert.False(player.m_customData.ContainsKey("gc_leashbar"));
+
+                // A save that breaks off partway leaves the bar empty; the old state is kept aside.
+                NewLeash(Leash.LeashBar.Of(player));
+                NewLeash(Leash.LeashBar.Of(player), "TrollHide");
+                byte[] whole = Convert.FromBase64String(player.m_customData["gc_leashbar"]);
+                player.m_customData["gc_leashbar"] = Convert.ToBase64String(whole, 0, whole.Length - 4);
+                Leash.LeashBar.Forget(player);
+                Assert.Equal(0, Leash.LeashBar.Of(player).NrOfItems());
+                Assert.True(player.m_customData.ContainsKey("gc_leashbar_kaputt"));
             }
             finally
             {
+                player.m_customData.Remove("gc_leashbar_kaputt");
                 gui.Hide();
                 player.UnequipAllItems();
                 backpack.RemoveAll();

@@ -83,6 +83,7 @@ namespace GC.Server.Leash
                     // Unreadable data is copied under a second key and the bar starts empty. The
                     // next change then overwrites or removes the main key, so only that copy keeps
                     // the old state.
+                    inventory.RemoveAll();
                     player.m_customData["gc_leashbar_kaputt"] = data;
                     Plugin.Log.LogWarning($"Leinenleiste: gespeicherte Leinen nicht lesbar ({ex.Message}), der alte Stand liegt unter gc_leashbar_kaputt.");
                 }

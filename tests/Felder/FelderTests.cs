@@ -40,6 +40,7 @@ namespace GC.Tests
             foreach (ConfigEntryBase e in new ConfigEntryBase[] { Rules.MaxPoints, Rules.MaxEdge, Rules.Interval, Rules.RemoveBy, Rules.SpacingBush, Fields.Tint, Fields.FillOpacity })
                 e.BoxedValue = e.DefaultValue;
             ZNet.instance.m_isServer = true;
+            GcKern.Server = null;
             player.UnequipItem(cultivator);
             player.GetInventory().RemoveItem(cultivator);
             player.GetInventory().RemoveItem("$item_carrotseeds", 100);
@@ -134,9 +135,10 @@ namespace GC.Tests
             ZDO field = Square();
             player.transform.position = Ground + new Vector3(1f, 0f, 1f);
             Tap(KeyCode.E);
-            // A plain client who did not draw the field.
+            // A plain client who did not draw the field, on a server that admits level 3.
             field.Set("creator", 999L);
             ZNet.instance.m_isServer = false;
+            GcKern.Server = new GcServerInfo { Stufe = 3 };
             Rules.RemoveBy.Value = Removers.CreatorOrAdmin;
             Tap(KeyCode.Delete);
             Assert.Equal("Dieses Feld darfst du nicht aufheben.", Game.LastMessage);

@@ -46,6 +46,9 @@ namespace GC.Tests
                 Assert.True(GcKern.Allowed(new GcModInfo { Stufe = 5, Seite = GcSeite.ServerOptional, Guid = "sollavex.gc.fremd" }));
                 Assert.False(GcKern.Allowed(new GcModInfo { Stufe = 5, Seite = GcSeite.ServerOptional, Guid = "sollavex.gc.anders" }));
                 Assert.True(GcKern.Modules.Single(m => m.Info.Guid == GcKern.Guid).Allowed);
+                // A server that states nothing, one without the Kern, admits level 1.
+                GcKern.Server = null;
+                Assert.Equal(1, GcKern.ServerStufe);
             }
             finally { ZNet.instance.m_isServer = true; GcKern.Server = null; }
         }

@@ -70,10 +70,10 @@ namespace GC.Shared
             {
                 ZNet net = ZNet.instance;
                 // 6 lies above the highest level 5, so nothing is held back. Example: setting 0
-                // and a stated level 0 give 1; setting 3 gives 3 whatever the server states.
-                if (net == null || net.IsServer() || Server == null) return 6;
+                // and a stated level 0, or none, give 1; setting 3 gives 3 whatever the server states.
+                if (net == null || net.IsServer()) return 6;
                 int stated = StufeSetting?.Value ?? 0;
-                return stated > 0 ? stated : Math.Max(1, Server.Stufe);
+                return stated > 0 ? stated : Math.Max(1, Server?.Stufe ?? 0);
             }
         }
 

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace GC.Shared
 {
     [BepInPlugin(GcKern.Guid, GcKern.Name, GcKern.Version)]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInIncompatibility("sollavex.gc_server")]
     [BepInIncompatibility("sollavex.gc_client")]
     [BepInIncompatibility("sollavex.valheimplusplus")]
@@ -36,7 +36,7 @@ namespace GC.Shared
                 AlteConfig = "sollavex.gc_server.cfg"
             });
             // Register skips the own assembly, so the Kern's texts are loaded here.
-            GcLoc.Init("GC_Kern", Logger);
+            GcLoc.Init(GcKern.Name, Logger);
             // 0 means automatic: the client follows the level the server states; see ServerStufe.
             GcKern.StufeSetting = Gc.BindSynced(Config, "1 - Server", "SpielerStufe", 0,
                 "Bis zu welcher Stufe Mods, die nur beim Spieler laufen, auf diesem Server wirken dürfen (1 Sehr Vanilla, 2 Vanilla, 3 Vanilla+, 4 GC leicht, 5 GC). 0 = automatisch: die höchste Stufe der GC-Mods auf dem Server.",

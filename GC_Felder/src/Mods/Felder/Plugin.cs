@@ -12,8 +12,8 @@ namespace GC.Mods.Felder
     /// Server-Teil und legt die Menügruppen an.
     /// </summary>
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(GcKern.Guid, BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.ClientMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
     {

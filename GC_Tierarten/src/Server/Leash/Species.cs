@@ -585,7 +585,7 @@ internal static class Species
         Young.Relink(bear, unbjorn, "gcls_transformed");
         if (zdo.GetBool(ZDOVars.s_haveSaddleHash, false))
         {
-            var saddlePrefab = ZNetScene.instance.GetPrefab("GC_SaddleBjorn");
+            var saddlePrefab = ZNetScene.instance.GetPrefab(BearSaddles.BearSaddle);
             if (saddlePrefab != null)
             {
                 // The carried saddle data is available only while the saddle is being

@@ -13,8 +13,8 @@ namespace GC.Server.ModTierarten
 {
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("sollavex.gc.tiere", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(GcKern.Guid, BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(ModTiere.GcMod.Guid, BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
     {

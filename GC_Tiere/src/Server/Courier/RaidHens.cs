@@ -138,7 +138,7 @@ internal static class RaidHens
             m_biome = (Heightmap.Biome)int.MaxValue,
             m_startMessage = "$gc_henraid_start",
             m_endMessage = "$gc_henraid_end",
-            m_forceMusic = "gc_music_battle",
+            m_forceMusic = Sounds.MusicBattle,
             m_forceEnvironment = ""
         };
         // Up to 10 hens spawn in groups of 3 to 6, at levels 1 to 3, every 3 seconds, between 8

@@ -13,7 +13,7 @@ namespace GC.Server.Courier
     internal static class Store
     {
         internal const string Prefab = "GC_CourierCargo";
-        internal static readonly int PrefabHash = "GC_CourierCargo".GetStableHashCode();
+        internal static readonly int PrefabHash = Prefab.GetStableHashCode();
 
         private static readonly int PlayerHash = "gc_courier_player".GetStableHashCode();
         private static readonly int NameHash = "gc_courier_name".GetStableHashCode();

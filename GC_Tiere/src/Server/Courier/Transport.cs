@@ -40,7 +40,7 @@ namespace GC.Server.Courier
         private const string RpcFinale = "GC_Courier_Finale";
         private const string RpcGuards = "GC_Courier_Guards";
 
-        internal static readonly int CartHash = "Cart".GetStableHashCode();
+        internal static readonly int CartHash = CartPrefab.GetStableHashCode();
 
         // ---- Konfiguration ----
         internal static ConfigEntry<bool> Enabled = null!;

@@ -172,7 +172,7 @@ namespace GC.Server.Leash
 
             foreach (var item in inventory.GetAllItems())
             {
-                if (item.m_customData != null && item.m_customData.TryGetValue("gc_leash_id", out var found) && found == id)
+                if (item.m_customData != null && item.m_customData.TryGetValue(Plugin.KeyItemId, out var found) && found == id)
                 {
                     return item;
                 }

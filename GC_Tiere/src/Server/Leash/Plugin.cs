@@ -44,12 +44,9 @@ namespace GC.Server.Leash
         /// </summary>
         internal static float KnotCheckRadius => DragFrom(LongestMaxLength) + 2f;
 
-        /// <summary>
-        /// Built from the same text as KeyHolder, so the two must stay equal.
-        /// </summary>
-        internal static readonly int HolderHash = "gc_leash_holder".GetStableHashCode();
+        internal static readonly int HolderHash = KeyHolder.GetStableHashCode();
 
-        internal static readonly int TierHash = "gc_leash_tier".GetStableHashCode();
+        internal static readonly int TierHash = KeyTier.GetStableHashCode();
 
         internal static readonly int TiedHash = "gc_leash_tied".GetStableHashCode();
 
@@ -62,10 +59,6 @@ namespace GC.Server.Leash
         internal static readonly int EscapedHash = "gc_leash_escaped".GetStableHashCode();
 
         internal static readonly int BonusHash = "gc_leash_bonus".GetStableHashCode();
-        /// <summary>
-        /// SetLength reads this key as a literal, so the constant and that literal must change
-        /// together.
-        /// </summary>
         internal const string KeyLength = "gc_leash_len";
 
         internal const float ShortestLength = 1f;
@@ -100,9 +93,9 @@ namespace GC.Server.Leash
         internal static float SetLength(Tier tier, ItemDrop.ItemData item, int quality)
         {
             float tierMin = MinLength(tier, quality);
-            // This reads the same literal key that KeyLength holds. Parsing uses the invariant
-            // culture, so a stored "2.5" reads the same under every system locale.
-            if (item?.m_customData == null || !item.m_customData.TryGetValue("gc_leash_len", out var value) || !float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var length))
+            // Parsing uses the invariant culture, so a stored "2.5" reads the same under every
+            // system locale.
+            if (item?.m_customData == null || !item.m_customData.TryGetValue(KeyLength, out var value) || !float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var length))
             {
                 return tierMin;
             }
@@ -110,7 +103,7 @@ namespace GC.Server.Leash
             // The stored length is kept between 1 m and the tier minimum, so a set length can only
             // shorten the leash, never lengthen it. A missing or unparsable value gives the full
             // minimum.
-            return Mathf.Clamp(length, 1f, tierMin);
+            return Mathf.Clamp(length, ShortestLength, tierMin);
         }
         internal static float LengthRatio(Tier tier, ItemDrop.ItemData item, int quality)
         {
@@ -124,12 +117,12 @@ namespace GC.Server.Leash
             float tierMin = MinLength(tier, quality);
             // Guards the division below. A minimum of 1 m or less leaves nothing to shorten, so it
             // counts as full length.
-            if (tierMin <= 1f)
+            if (tierMin <= ShortestLength)
             {
                 return 1f;
             }
 
-            return Mathf.Clamp01((SetLength(tier, item, quality) - 1f) / (tierMin - 1f));
+            return Mathf.Clamp01((SetLength(tier, item, quality) - ShortestLength) / (tierMin - ShortestLength));
         }
         internal static float WearFactor(Tier tier, ItemDrop.ItemData item, int quality)
         {
@@ -139,7 +132,7 @@ namespace GC.Server.Leash
         internal static float WearFactorAt(Tier tier, float minLength, int quality)
         {
             float tierMin = MinLength(tier, quality);
-            float share = tierMin > 1f ? Mathf.Clamp01((minLength - 1f) / (tierMin - 1f)) : 1f;
+            float share = tierMin > ShortestLength ? Mathf.Clamp01((minLength - ShortestLength) / (tierMin - ShortestLength)) : 1f;
             // Wear is 1.5 at the 1 m shortest length and falls to FreePart at the full minimum.
             // Tier 1 at quality 1 (minimum 2 m) set to 1.5 m gives share 0.5 and factor 1.2.
             return Mathf.Lerp(1.5f, FreePart, share);

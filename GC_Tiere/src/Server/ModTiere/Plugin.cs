@@ -9,7 +9,7 @@ namespace GC.Server.ModTiere;
 
 [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
 [BepInDependency(Jotunn.Main.ModGuid)]
-[BepInDependency("sollavex.gc.kern")]
+[BepInDependency(GcKern.Guid)]
 [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
 public class Plugin : BaseUnityPlugin
@@ -26,9 +26,8 @@ public class Plugin : BaseUnityPlugin
         Module = GcKern.Register(this, Logger, GcMod.Info);
         ServerPlugin.Log = Logger;
         ServerPlugin.Module = Module;
-        // This Harmony id equals GcMod.Guid. The leash code receives the same instance that later
-        // applies the assembly patches.
-        var harmony = new Harmony("sollavex.gc.tiere");
+        // The leash code receives the same instance that later applies the assembly patches.
+        var harmony = new Harmony(GcMod.Guid);
         // These Init calls run before the menu is built, because the menu reads the settings they
         // hold.
         Care.Init(Config);

@@ -18,10 +18,10 @@ namespace GC.Kern.Progression
         internal const string EpicLootGuid = "randyknapp.mods.epicloot";
         internal const float EpicLootPercent = 10f;
 
-        internal static BepInEx.Configuration.ConfigEntry<bool> Automatic = null;
-        internal static BepInEx.Configuration.ConfigEntry<float> PercentPerBoss = null;
+        internal static ConfigEntry<bool> Automatic;
+        internal static ConfigEntry<float> PercentPerBoss;
 
-        internal static void Init(BepInEx.Configuration.ConfigFile config)
+        internal static void Init(ConfigFile config)
         {
             Automatic = Gc.BindSynced(config, "13 - Boss Progression",
                 "Automatic", true,

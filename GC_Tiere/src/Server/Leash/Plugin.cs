@@ -146,31 +146,31 @@ namespace GC.Server.Leash
 
         internal static readonly int MaxLengthHash = "gc_leash_max".GetStableHashCode();
 
-        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static ManualLogSource Log;
 
-        internal static BepInEx.Configuration.ConfigEntry<bool> Enabled;
+        internal static ConfigEntry<bool> Enabled;
 
-        internal static BepInEx.Configuration.ConfigEntry<float> SlipDistance;
+        internal static ConfigEntry<float> SlipDistance;
 
-        internal static BepInEx.Configuration.ConfigEntry<float> CheckInterval;
+        internal static ConfigEntry<float> CheckInterval;
 
-        internal static BepInEx.Configuration.ConfigEntry<int> DurabilityStep;
+        internal static ConfigEntry<int> DurabilityStep;
 
-        internal static BepInEx.Configuration.ConfigEntry<bool> PortalTravel;
+        internal static ConfigEntry<bool> PortalTravel;
 
-        internal static BepInEx.Configuration.ConfigEntry<float> ChaseDistance;
+        internal static ConfigEntry<float> ChaseDistance;
 
-        internal static BepInEx.Configuration.ConfigEntry<int> CommandMinLevel;
+        internal static ConfigEntry<int> CommandMinLevel;
 
-        internal static BepInEx.Configuration.ConfigEntry<float> CommandCooldown;
+        internal static ConfigEntry<float> CommandCooldown;
 
-        internal static BepInEx.Configuration.ConfigEntry<float> IllusionCooldown;
+        internal static ConfigEntry<float> IllusionCooldown;
 
-        internal static BepInEx.Configuration.ConfigEntry<string> AnimalRules;
+        internal static ConfigEntry<string> AnimalRules;
 
-        internal static BepInEx.Configuration.ConfigEntry<string> PostPieces;
+        internal static ConfigEntry<string> PostPieces;
 
-        internal static BepInEx.Configuration.ConfigEntry<bool> WhistlesEnabled;
+        internal static ConfigEntry<bool> WhistlesEnabled;
 
         /// <summary>
         /// Rank must run 1..n without gaps, because it scales durability and LeashBonus clamps it
@@ -455,7 +455,7 @@ namespace GC.Server.Leash
 
             foreach (Player player in Player.GetAllPlayers())
             {
-                if ((UnityEngine.Object)player != (UnityEngine.Object)null && player.GetPlayerID() == playerId)
+                if (player != null && player.GetPlayerID() == playerId)
                 {
                     return player;
                 }
@@ -501,7 +501,7 @@ namespace GC.Server.Leash
                     continue;
                 }
 
-                if (tier.Bar.Length > 0 && (UnityEngine.Object)PrefabManager.Instance.GetPrefab(tier.Bar) == (UnityEngine.Object)null)
+                if (tier.Bar.Length > 0 && PrefabManager.Instance.GetPrefab(tier.Bar) == null)
                 {
                     Log.LogInfo("Leine Stufe " + tier.Rank + ": Barren " + tier.Bar + " gibt es im Spiel nicht, Stufe entfällt.");
                     continue;
@@ -615,7 +615,7 @@ namespace GC.Server.Leash
             }
 
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 return;
             }

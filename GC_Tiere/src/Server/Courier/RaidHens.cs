@@ -230,11 +230,11 @@ internal static class RaidHens
         var body = hen.m_body;
         // The hop is a velocity change of 3.2 upward and 2.2 toward the victim.
         if (body != null) body.AddForce((Vector3.up * 3.2F) + (toward.normalized * 2.2F), ForceMode.VelocityChange);
-        var hash = hen.GetInstanceID();
+        var id = hen.GetInstanceID();
         // A hen clucks at most once every 1.5 seconds.
-        if (!LastCluck.TryGetValue(hash, out var last) || Time.time - last > 1.5F)
+        if (!LastCluck.TryGetValue(id, out var last) || Time.time - last > 1.5F)
         {
-            LastCluck[hash] = Time.time;
+            LastCluck[id] = Time.time;
             Show.Local(Random.value < 0.5F ? "sfx_chicken_idle_wingflap" : "sfx_chicken_hurt", hen.transform.position, Quaternion.identity, 1F, null, 20F);
         }
         // Clearing past 200 entries keeps the map bounded, at the cost of letting every hen cluck

@@ -19,7 +19,7 @@ namespace GC.Server.Leash
         private const string DataKey = "gc_leashbar";
         private const float Gap = 18f;
 
-        /// <summary>Pferdewart, ab der je ein Platz frei wird.</summary>
+        /// <summary>Stufen der Tierpflege, ab denen je ein Platz frei wird.</summary>
         internal static readonly int[] Levels = { 1, 25, 50, 75, 90 };
 
         private static Player owner;
@@ -349,13 +349,13 @@ namespace GC.Server.Leash
             // The target is a hotbar place, and the moving item is a linked leash.
             if (target == holder && pos.y == 0 && pos.x < 8)
             {
-                var hub = Links.ForItem(item);
-                if (hub != null)
+                var link = Links.ForItem(item);
+                if (link != null)
                 {
-                    var at2 = HotbarLink(player, item);
+                    var inHotbar = HotbarLink(player, item);
                     // Replacing the one hotbar leash that is already there is allowed. Any other
                     // hotbar leash refuses the drop.
-                    if (at2 != null && at2.Item != at)
+                    if (inHotbar != null && inHotbar.Item != at)
                     {
                         return GcLoc.Get("gclb_hotbar_one");
                     }
@@ -366,11 +366,11 @@ namespace GC.Server.Leash
             // target into the hotbar.
             if (from == holder && item.m_gridPos.y == 0 && item.m_gridPos.x < 8 && at != null)
             {
-                var hub = Links.ForItem(at);
-                if (hub != null)
+                var link = Links.ForItem(at);
+                if (link != null)
                 {
-                    var at2 = HotbarLink(player, item);
-                    if (at2 != null && at2.Item != at)
+                    var inHotbar = HotbarLink(player, item);
+                    if (inHotbar != null && inHotbar.Item != at)
                     {
                         return GcLoc.Get("gclb_hotbar_one");
                     }

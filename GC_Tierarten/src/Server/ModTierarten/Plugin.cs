@@ -32,7 +32,7 @@ namespace GC.Server.ModTierarten
             BearSaddles.Init(Config);
             Care.Spawned += Species.Mutate;
             Module.TakeOverOldSettings();
-            Module.IsOn = () => Leash.Plugin.On || Care.Enabled.Value;   ///im Leash oder als Haustier dabei
+            Module.IsOn = () => Leash.Plugin.On || Care.Enabled.Value;   // on a leash or kept as a pet
 
             AddLocalization();
 
@@ -43,7 +43,7 @@ namespace GC.Server.ModTierarten
             {
                 Species.Kind kind = Species.Of(animal);
                 if (kind == Species.Unbjorn || (kind.Optional && !Species.Enabled(kind)))
-                    return GcTaming.Aus;     ///er niemals und der Opt-in in Ruhe nicht: der tut sonst sichtbar nichts
+                    return GcTaming.Aus;     // never the unbjørn, nor an opt-in kind whose switch is off: it would visibly do nothing
                 // Optional kinds that pass the check above get Nach; all others get Ja.
                 return kind.Optional ? GcTaming.Nach : GcTaming.Ja;
             };
